@@ -1,0 +1,9 @@
+using System;
+
+namespace FTM.Sync.Data
+{
+    public class Hint : Identity
+    {
+        public Guid FtmGuid { get; set; }
+    }
+}

@@ -1,0 +1,23 @@
+using System;
+
+namespace FTM.Sync.Shared.API3
+{
+    public class APIVersionConfig
+    {
+        public enum API
+        {
+            API2 = 0,
+            API3 = 1
+        }
+        /// <summary>
+        /// Fixed at API3. There is no setter, so API2 is never returned.
+        /// </summary>
+        public static API Version
+        {
+            get
+            {
+                return API.API3;
+            }
+        }
+    }
+}

@@ -1,0 +1,135 @@
+namespace FTM.Sync.Shared
+{
+    /// <summary>
+    /// Short element and attribute names used in the exchanged tree documents. Both sides of a sync
+    /// must use identical strings, so changing a value breaks reading of documents written with the
+    /// old name.
+    /// </summary>
+    public static class TreeElement
+    {
+        /// <summary>
+        /// Several constants share one string: Relation and RepositoryId are both "rid", Notes and
+        /// NoteFull are both "note", and Name and WeblinkName are both "name". Any lookup keyed by
+        /// the string value alone cannot tell these apart, so the enclosing element decides the
+        /// meaning.
+        /// </summary>
+        public const string
+            Info = "info",
+            FtmVersion = "ftmver",
+            OperatingSystem = "os",
+            OperationSystemVersion = "osver",
+            LastSyncEndUtc = "lastsyncutc",
+            LastSyncEndLocal = "lastsynclocal",
+            CurrentSyncStartUtc = "currentsyncutc",
+            CurrentSyncStartLocal = "currentsynclocal",
+            Tree = "tree",
+            Image = "iid",
+            ImageDateStamp = "iiddatestamp",
+            Person = "p",
+            NumPeopleInTree = "pcount",
+            FamilySearchId = "fsid",
+            Fact = "a",
+            Weblink = "weblink",
+            Relationship = "r",
+            Note = "n",
+            NoteFull = "note",
+            Stats = "stats",
+            Hints = "hints",
+            Repository = "rep",
+            Source = "src",
+            Citation = "cit",
+            Artifact = "obj",
+            Reference = "ref",
+            ArtifactReference = "oref",
+            PersonReference = "pref",
+            FactReference = "aref",
+            CitationReference = "cref",
+            CommentReference = "mref",
+            NoteReference = "nref",
+            ArtifactError = "objerr",
+            Token = "token",
+            Type = "type",
+            Role = "role",
+            Relation = "rid",
+            RepositoryId = "rid",
+            Given = "gname",
+            Family = "sname",
+            Suffix = "sxname",
+            Date = "date",
+            Place = "place",
+            Value = "value",
+            Notes = "note",
+            FtmOnlyNote = "cnote",
+            FtmOnlyNoteIsPrivate = "cnoteisprivate",
+            Name = "name",
+            Phone = "phone",
+            Address = "address",
+            Email = "email",
+            CallNumber = "callnumber",
+            Readonly = "readonly",
+            TemplateType = "templatetype",
+            TemplateXml = "templatexml",
+            DatabaseId = "dbid",
+            UserDoc = "userdoc",
+            Title = "title",
+            Author = "author",
+            Publisher = "publisher",
+            PublisherLocation = "publisherlocation",
+            PublisherPlace = "publisherplace",
+            PublishDate = "publishdate",
+            PublicationDate = "publicationdate",
+            Desc = "desc",
+            Description = "description",
+            Root = "rootpid",
+            Pinstamp = "pinstamp",
+            Datestamp = "datestamp",
+            SourceId = "sid",
+            PersonId = "pid",
+            RecordId = "recid",
+            CitationId = "cid",
+            FactId = "aid",
+            Quality = "quality",
+            Page = "page",
+            Link = "url",
+            Text = "text",
+            Size = "size",
+            SubType = "subtype",
+            Category = "category",
+            Metadata = "metadata",
+            Subject = "subject",
+            Comment = "comment",
+            TreeLevel = "treelevel",
+            Preferred = "preferred",
+            Item = "image-0",
+            Item1 = "image-1",
+            Item2 = "image-2",
+            Item3 = "image-3",
+            Item4 = "image-4",
+            MediaItem = "media-0",
+            MediaItem1 = "media-1",
+            MediaItem2 = "media-2",
+            MediaItem3 = "media-3",
+            MediaItem4 = "media-4",
+            Thumbnail = "image-5",
+            WeblinkName = "name",
+            WeblinkUrl = "href",
+            IsPrivate = "isprivate",
+            MediaClientFileName = "clientfilename",
+            MediaClientCategories = "clientcategories",
+            CitationTag = "stag",
+            CitationTagRefs = "scits",
+            ProjectModificationDate = "projectModificationDate";
+
+        /// <summary>
+        /// Names used for entries that refer to a person, fact, repository, source, citation or
+        /// artifact that is not present. Each one has to stay distinct from the regular element
+        /// names above.
+        /// </summary>
+        public const string MissingPerson = "mp",
+                            MissingPersonFacts = "ma",
+                            MissingRepository = "mr",
+                            MissingSource = "msrc",
+                            MissingCitation = "mcit",
+                            MissingArtifact = "mobj";
+    }
+}
