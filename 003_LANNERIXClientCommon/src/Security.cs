@@ -5,7 +5,7 @@ namespace LANNERIX.Client.Common
     /// <summary>
     /// Holds the token contracts and the client-side token that signs each numbered use.
     /// </summary>
-    public class Security
+    namespace Security
     {
         public interface INextTokenUseIndex
         {

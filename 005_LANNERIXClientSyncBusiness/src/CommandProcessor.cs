@@ -291,7 +291,7 @@ namespace LANNERIX.Client.Sync.Business
 						{
 							DataTable dt;
 
-							if (sql.SqlAccess == SqlAccess.Reader)
+							if (sql.SqlAccess == SqlAccess.Read)
 							{
 								if (cmd is ParameterizedCommandDatabase)
 								{
@@ -479,7 +479,7 @@ namespace LANNERIX.Client.Sync.Business
 				_ClientApplicationHost.AddEntry(string.Format("Command Processor ({0}): Extracting version {1} to {2}", _Certificate.PracticeKey, cmd.Version, sDirectoryNewVersion));
 				// An existing folder for the same version is overwritten file by file, so files
 				// that are not in the new archive stay.
-				using (Ionic.Zip.ZipFile zip = Ionic.Zip.ZipFile.Read(cmd.ContentData))
+				using (Ionic.Zip.ZipFile zip = Ionic.Zip.ZipFile.Read(new MemoryStream(cmd.ContentData)))
 					zip.ExtractAll(sDirectoryNewVersion, Ionic.Zip.ExtractExistingFileAction.OverwriteSilently);
 
 				// Hand the extracted version to the host to apply

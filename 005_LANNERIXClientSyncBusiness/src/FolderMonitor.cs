@@ -13,6 +13,7 @@ using LANNERIX.Client.Sync.Data.SyncWS;
 using LANNERIX.Client.Common.Security;
 
 using FileInfo = LANNERIX.Client.Sync.Shared.FileInfo;
+using Service = LANNERIX.Client.Sync.Data.SyncWS.Service;
 
 namespace LANNERIX.Client.Sync.Business
 {

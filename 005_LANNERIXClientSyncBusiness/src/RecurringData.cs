@@ -5,6 +5,7 @@ using LANNERIX.Client.Host;
 using LANNERIX.Client.Sync.Shared;
 using LANNERIX.Client.Sync.Data.SyncWS;
 using LANNERIX.Client.Common.Security;
+using Service = LANNERIX.Client.Sync.Data.SyncWS.Service;
 
 
 namespace LANNERIX.Client.Sync.Business

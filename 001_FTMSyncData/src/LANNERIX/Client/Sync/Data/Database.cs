@@ -128,7 +128,7 @@ namespace LANNERIX.Client.Sync.Data
 
 		public static IDatabase GetDatabase(CommandDatabase cmd)
 		{
-			if (cmd.ConnectionType == ConnectionType.SqlClient)
+			if (cmd.ConnectionType == ConnectionType.SqlServer)
 				return new SqlDatabase(cmd.ConnectionString);
 			else if (cmd.ConnectionType == ConnectionType.OleDb)
 				return new OleDbDatabase(cmd.ConnectionString);

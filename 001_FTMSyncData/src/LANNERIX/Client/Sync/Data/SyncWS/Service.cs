@@ -393,4 +393,357 @@ namespace LANNERIX.Client.Sync.Data.SyncWS {
             return false;
         }
     }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.8.3752.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="https://www.vendor.example/Sync/2013/07/30")]
+    [System.Xml.Serialization.XmlIncludeAttribute(typeof(MethodResponse))]
+    [System.Xml.Serialization.XmlIncludeAttribute(typeof(CommandParameterResponse))]
+    [System.Xml.Serialization.XmlIncludeAttribute(typeof(CommandListResponse))]
+    [System.Xml.Serialization.XmlIncludeAttribute(typeof(ConfigurationResponse))]
+    public class SignedResponse {
+        
+        private string unsignedDataField;
+        
+        private string signedDataField;
+        
+        public string UnsignedData {
+            get {
+                return this.unsignedDataField;
+            }
+            set {
+                this.unsignedDataField = value;
+            }
+        }
+        
+        public string SignedData {
+            get {
+                return this.signedDataField;
+            }
+            set {
+                this.signedDataField = value;
+            }
+        }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.8.3752.0")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="https://www.vendor.example/Sync/2013/07/30")]
+    public enum MethodStatus {
+        
+        Success,
+        
+        SecurityTokenExpired,
+        
+        SecurityTokenInvalid,
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.8.3752.0")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="CertSecurity")]
+    public enum CertificateStatus {
+        
+        Success,
+        
+        InvalidCredentials,
+        
+        InvalidCertificate,
+        
+        InvalidSignature,
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.8.3752.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="https://www.vendor.example/Sync/2013/07/30")]
+    public class CommandInfo {
+        
+        private string commandCodeField;
+        
+        private string commandTextField;
+        
+        public string CommandCode {
+            get {
+                return this.commandCodeField;
+            }
+            set {
+                this.commandCodeField = value;
+            }
+        }
+        
+        public string CommandText {
+            get {
+                return this.commandTextField;
+            }
+            set {
+                this.commandTextField = value;
+            }
+        }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.8.3752.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="https://www.vendor.example/Sync/2013/07/30")]
+    public class CommandListResponse : MethodResponse {
+        
+        private CommandInfo[] commandListField;
+        
+        public CommandInfo[] CommandList {
+            get {
+                return this.commandListField;
+            }
+            set {
+                this.commandListField = value;
+            }
+        }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.8.3752.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="https://www.vendor.example/Sync/2013/07/30")]
+    public class ConfigurationResponse : MethodResponse {
+        
+        private string webServiceUrlField;
+        
+        private int pollingFrequencyField;
+        
+        private CommandInfo[] recurringCommandListField;
+        
+        public string WebServiceUrl {
+            get {
+                return this.webServiceUrlField;
+            }
+            set {
+                this.webServiceUrlField = value;
+            }
+        }
+        
+        public int PollingFrequency {
+            get {
+                return this.pollingFrequencyField;
+            }
+            set {
+                this.pollingFrequencyField = value;
+            }
+        }
+        
+        public CommandInfo[] RecurringCommandList {
+            get {
+                return this.recurringCommandListField;
+            }
+            set {
+                this.recurringCommandListField = value;
+            }
+        }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.8.3752.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="https://www.vendor.example/Sync/2013/07/30")]
+    public class CommandParameterResponse : MethodResponse {
+        
+        private ParameterInfo[] parameterListField;
+        
+        public ParameterInfo[] ParameterList {
+            get {
+                return this.parameterListField;
+            }
+            set {
+                this.parameterListField = value;
+            }
+        }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.3752.0")]
+    public delegate void ValidateAdminUserCompletedEventHandler(object sender, ValidateAdminUserCompletedEventArgs e);
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.3752.0")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public class ValidateAdminUserCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+        
+        private object[] results;
+        
+        internal ValidateAdminUserCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+                base(exception, cancelled, userState) {
+            this.results = results;
+        }
+        
+        public StatusResponse Result {
+            get {
+                this.RaiseExceptionIfNecessary();
+                return ((StatusResponse)(this.results[0]));
+            }
+        }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.3752.0")]
+    public delegate void GetCertificateTokenCompletedEventHandler(object sender, GetCertificateTokenCompletedEventArgs e);
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.3752.0")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public class GetCertificateTokenCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+        
+        private object[] results;
+        
+        internal GetCertificateTokenCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+                base(exception, cancelled, userState) {
+            this.results = results;
+        }
+        
+        public CertificateTokenResponse Result {
+            get {
+                this.RaiseExceptionIfNecessary();
+                return ((CertificateTokenResponse)(this.results[0]));
+            }
+        }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.3752.0")]
+    public delegate void InstallClientCertificateCompletedEventHandler(object sender, InstallClientCertificateCompletedEventArgs e);
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.3752.0")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public class InstallClientCertificateCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+        
+        private object[] results;
+        
+        internal InstallClientCertificateCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+                base(exception, cancelled, userState) {
+            this.results = results;
+        }
+        
+        public StatusResponse Result {
+            get {
+                this.RaiseExceptionIfNecessary();
+                return ((StatusResponse)(this.results[0]));
+            }
+        }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.3752.0")]
+    public delegate void UpdateCertificateCompletedEventHandler(object sender, UpdateCertificateCompletedEventArgs e);
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.3752.0")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public class UpdateCertificateCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+        
+        private object[] results;
+        
+        internal UpdateCertificateCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+                base(exception, cancelled, userState) {
+            this.results = results;
+        }
+        
+        public StatusResponse Result {
+            get {
+                this.RaiseExceptionIfNecessary();
+                return ((StatusResponse)(this.results[0]));
+            }
+        }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.3752.0")]
+    public delegate void GetConfigurationCompletedEventHandler(object sender, GetConfigurationCompletedEventArgs e);
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.3752.0")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public class GetConfigurationCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+        
+        private object[] results;
+        
+        internal GetConfigurationCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+                base(exception, cancelled, userState) {
+            this.results = results;
+        }
+        
+        public ConfigurationResponse Result {
+            get {
+                this.RaiseExceptionIfNecessary();
+                return ((ConfigurationResponse)(this.results[0]));
+            }
+        }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.3752.0")]
+    public delegate void GetNewCommandsCompletedEventHandler(object sender, GetNewCommandsCompletedEventArgs e);
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.3752.0")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public class GetNewCommandsCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+        
+        private object[] results;
+        
+        internal GetNewCommandsCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+                base(exception, cancelled, userState) {
+            this.results = results;
+        }
+        
+        public CommandListResponse Result {
+            get {
+                this.RaiseExceptionIfNecessary();
+                return ((CommandListResponse)(this.results[0]));
+            }
+        }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.3752.0")]
+    public delegate void GetCommandParametersCompletedEventHandler(object sender, GetCommandParametersCompletedEventArgs e);
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.3752.0")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public class GetCommandParametersCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+        
+        private object[] results;
+        
+        internal GetCommandParametersCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+                base(exception, cancelled, userState) {
+            this.results = results;
+        }
+        
+        public CommandParameterResponse Result {
+            get {
+                this.RaiseExceptionIfNecessary();
+                return ((CommandParameterResponse)(this.results[0]));
+            }
+        }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.3752.0")]
+    public delegate void AddCommandResultCompletedEventHandler(object sender, AddCommandResultCompletedEventArgs e);
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.3752.0")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public class AddCommandResultCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+        
+        private object[] results;
+        
+        internal AddCommandResultCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+                base(exception, cancelled, userState) {
+            this.results = results;
+        }
+        
+        public CommandListResponse Result {
+            get {
+                this.RaiseExceptionIfNecessary();
+                return ((CommandListResponse)(this.results[0]));
+            }
+        }
+    }
 }
