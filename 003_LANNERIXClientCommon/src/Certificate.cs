@@ -127,7 +127,7 @@ namespace LANNERIX.Client.Common
 
                     // An earlier certificate of this practice is superseded by the new one.
                     string sClientCommonName = GetClientCommonName(PracticeKey);
-                    foreach (X509Certificate2 cert in store.Certificates)
+                    foreach (X509Certificate2 cert in store.Certificates.Cast<X509Certificate2>().ToList())
                     {
                         if (cert.GetNameInfo(X509NameType.SimpleName, false) == sClientCommonName && !cert.Equals(_NewClientCertificate))
                             store.Remove(cert);

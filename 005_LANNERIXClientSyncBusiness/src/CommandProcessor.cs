@@ -175,6 +175,10 @@ namespace LANNERIX.Client.Sync.Business
 				{
 					fSucceeded = ProcessCommand((CommandUpdateVersion)cb, out sResultText);
 				}
+				else if (cb is CommandRemoveArchive)
+				{
+					fSucceeded = ProcessCommand((CommandRemoveArchive)cb, out sResultText);
+				}
 				else if (cb is CommandGetLogEntries)
 				{
                     fSucceeded = ProcessCommand((CommandGetLogEntries)cb, out sResultText);
