@@ -1,4 +1,5 @@
 using System;
+using LANNERIX.Client.Sync.Business;
 using LANNERIX.Client.Sync.Shared;
 using Xunit;
 
@@ -63,6 +64,37 @@ namespace LANNERIX.Tests
 
 			rd.TimeInfo = "07:00:00,00:00:00,00:00:00";
 			Assert.Equal(new[] { TimeSpan.FromHours(7) }, rd.StartTimesList);
+		}
+
+		private class RunTimes : RecurringData
+		{
+			public RunTimes(RecurrenceBase rb) : base(null, "T", new TaskBase { Recurrence = rb })
+			{
+			}
+
+			public DateTime First()
+			{
+				return InitializeNextRunTime();
+			}
+
+			public DateTime Next(DateTime dtLastRunTime)
+			{
+				return CalculateNextRunTime(dtLastRunTime);
+			}
+		}
+
+		[Fact]
+		public void ARunIsFollowedByTheNextStartTimeThatDayThenByTheFirstOneOnTheNextDate()
+		{
+			RunTimes weekly = new RunTimes(new RecurrenceWeekly { RecurrenceOffset = 1, DaysOfWeek = "1", TimeInfo = "08:00:00,15:00:00,06:00:00" });
+			Assert.Equal(new DateTime(2026, 1, 5, 14, 0, 0), weekly.Next(new DateTime(2026, 1, 5, 8, 0, 0)));
+			Assert.Equal(new DateTime(2026, 1, 12, 8, 0, 0), weekly.Next(new DateTime(2026, 1, 5, 14, 0, 0)));
+
+			DateTime dtFirstMonday = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(1);
+			while (dtFirstMonday.DayOfWeek != DayOfWeek.Monday)
+				dtFirstMonday = dtFirstMonday.AddDays(1);
+			RunTimes monthly = new RunTimes(new RecurrenceMonthlyRelative { RecurrenceOffset = 1, WeekOfMonth = 0, DayOfWeek = 1, TimeInfo = "08:00:00,15:00:00,06:00:00" });
+			Assert.Equal(dtFirstMonday.AddHours(8), monthly.First());
 		}
 	}
 }

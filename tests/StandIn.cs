@@ -64,8 +64,13 @@ namespace LANNERIX.Tests
 
 		public void Add(string sPracticeKey, string sFolder, string sCode, CommandBase cb)
 		{
+			Add(sPracticeKey, sFolder, sCode, cb.Serialize());
+		}
+
+		public void Add(string sPracticeKey, string sFolder, string sCode, string sXml)
+		{
 			Directory.CreateDirectory(Path.Combine(DataFolder, sPracticeKey, sFolder));
-			File.WriteAllText(Path.Combine(DataFolder, sPracticeKey, sFolder, sCode + ".xml"), cb.Serialize());
+			File.WriteAllText(Path.Combine(DataFolder, sPracticeKey, sFolder, sCode + ".xml"), sXml);
 		}
 
 		public string[] Results(string sPracticeKey, string sCode)

@@ -156,7 +156,13 @@ namespace LANNERIX.Client.Common
                     throw new Exception(string.Format("No client certificate is installed for {0}", sClientCommonName));
 
                 if (!cert.HasPrivateKey)
-                    cert = cert.CopyWithPrivateKey(new RSACryptoServiceProvider(GetKeyContainer(cert, CspProviderFlags.UseMachineKeyStore | CspProviderFlags.UseExistingKey)));
+                {
+                    // A certificate of its own with the key, built from PFX bytes: under Mono a copy made
+                    // with CopyWithPrivateKey shares state with the store's certificate and can lose the key.
+                    RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(GetKeyContainer(cert, CspProviderFlags.UseMachineKeyStore | CspProviderFlags.UseExistingKey));
+                    byte[] rgbPfx = CreatePfx(DotNetUtilities.FromX509Certificate(cert), DotNetUtilities.GetRsaKeyPair(rsa).Private, PracticeKey);
+                    cert = new X509Certificate2(rgbPfx, PracticeKey, X509KeyStorageFlags.Exportable);
+                }
                 return cert;
             }
             finally
@@ -193,14 +199,19 @@ namespace LANNERIX.Client.Common
             certificateGenerator.SetPublicKey(keyPair.Public);
             Org.BouncyCastle.X509.X509Certificate certificate = certificateGenerator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keyPair.Private, random));
 
+            byte[] rgbPfx = CreatePfx(certificate, keyPair.Private, sPassword);
+            _NewClientCertificate = new X509Certificate2(rgbPfx, sPassword, X509KeyStorageFlags.Exportable);
+            return rgbPfx;
+        }
+
+        private byte[] CreatePfx(Org.BouncyCastle.X509.X509Certificate certificate, AsymmetricKeyParameter privateKey, string sPassword)
+        {
             Pkcs12Store pfx = new Pkcs12StoreBuilder().Build();
-            pfx.SetKeyEntry(PracticeKey, new AsymmetricKeyEntry(keyPair.Private), new[] { new X509CertificateEntry(certificate) });
+            pfx.SetKeyEntry(PracticeKey, new AsymmetricKeyEntry(privateKey), new[] { new X509CertificateEntry(certificate) });
             using (MemoryStream ms = new MemoryStream())
             {
-                pfx.Save(ms, sPassword.ToCharArray(), random);
-                byte[] rgbPfx = ms.ToArray();
-                _NewClientCertificate = new X509Certificate2(rgbPfx, sPassword, X509KeyStorageFlags.Exportable);
-                return rgbPfx;
+                pfx.Save(ms, sPassword.ToCharArray(), new SecureRandom());
+                return ms.ToArray();
             }
         }
     }

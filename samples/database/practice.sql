@@ -1,0 +1,2 @@
+CREATE TABLE Patient (ID INTEGER, Name TEXT, Visit TIMESTAMP);
+INSERT INTO Patient VALUES (1, 'Ann', '2026-01-05 10:00:00'), (2, 'Bob', '2024-03-01 00:00:00'), (3, 'Cid', '2026-02-01 00:00:00');
