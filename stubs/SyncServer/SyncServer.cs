@@ -6,7 +6,7 @@
 //   <PracticeKey>/PollingFrequency.txt   minutes (1 when missing)
 //   <PracticeKey>/Tasks/<code>.xml    recurring tasks handed out with the configuration
 //   <PracticeKey>/Commands/<code>.xml commands, handed out one per answer in name order, each once
-//                                     (then moved to Sent/)
+//                                     (then moved to Sent/); none with the answer to a folder monitor
 //   <PracticeKey>/Parameters/<code>/*.xml   command parameters for a command code
 //   <PracticeKey>/Results/            every result it receives, decrypted and unpacked
 using System;
@@ -249,8 +249,8 @@ namespace Stubs
 			Token t = Use(r, tu);
 			if (t != null)
 			{
-				SaveResult(t.PracticeKey, sCommandCode, fSucceeded, sResultText);
-				r.CommandList = NextCommand(t.PracticeKey);
+				// A folder monitor does not run the commands of its answers, so none go with them.
+				r.CommandList = SaveResult(t.PracticeKey, sCommandCode, fSucceeded, sResultText) ? new CommandInfo[0] : NextCommand(t.PracticeKey);
 			}
 			return Signed(r, "AddCommandResult", t);
 		}
@@ -341,9 +341,9 @@ namespace Stubs
 
 		/// <summary>
 		/// Writes a result as text, a DataSet as XML, log entries as text lines or files as files,
-		/// by the command that was handed out under its code.
+		/// by the command that was handed out under its code; true for the files of a folder monitor.
 		/// </summary>
-		private void SaveResult(string sPracticeKey, string sCommandCode, bool fSucceeded, string sResultText)
+		private bool SaveResult(string sPracticeKey, string sCommandCode, bool fSucceeded, string sResultText)
 		{
 			byte[] rgbResult;
 			using (GZipStream gz = new GZipStream(new MemoryStream(CryptoProvider.Decrypt(Convert.FromBase64String(sResultText), _Key)), CompressionMode.Decompress))
@@ -380,9 +380,11 @@ namespace Stubs
 					File.WriteAllBytes(sFile, fi.ContentData);
 					File.SetLastWriteTime(sFile, fi.LastModifiedDate);
 				}
+				return true;
 			}
 			else
 				File.WriteAllText(sName + ".txt", Encoding.UTF8.GetString(rgbResult));
+			return false;
 		}
 		#endregion
 	}
