@@ -16,6 +16,8 @@ namespace LANNERIX.Tests
 	{
 		public const string Source = "LANNERIX.Client.Sync";
 
+		private readonly List<int> _Processes = new List<int>();
+
 		public string Folder { get; private set; }
 		public string EventLogFolder { get; private set; }
 
@@ -45,7 +47,9 @@ namespace LANNERIX.Tests
 				RedirectStandardOutput = true
 			};
 			psi.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + EventLogFolder;
-			return Process.Start(psi);
+			Process p = Process.Start(psi);
+			_Processes.Add(p.Id);
+			return p;
 		}
 
 		public string Run(params string[] args)
@@ -91,6 +95,9 @@ namespace LANNERIX.Tests
 
 		public void Dispose()
 		{
+			// Processes a failed test left running
+			foreach (int iProcess in _Processes)
+				Syscall.kill(iProcess, Signum.SIGKILL);
 			Directory.Delete(Folder, true);
 		}
 	}
