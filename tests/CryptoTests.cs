@@ -1,5 +1,4 @@
 using System;
-using System.Security.Cryptography.X509Certificates;
 using LANNERIX.Client.Common;
 using Xunit;
 using Certificate = LANNERIX.Client.Sync.Business.Certificate;
@@ -8,9 +7,6 @@ namespace LANNERIX.Tests
 {
 	public class CryptoTests
 	{
-		// The stand-in server's key pair, whose certificate the client embeds as ServerCertificate.
-		private static readonly X509Certificate2 ServerKeyPair = new X509Certificate2("ServerCertificate.pfx", "", X509KeyStorageFlags.Exportable);
-
 		[Fact]
 		public void DataOfAnySizeEncryptedWithTheServerPublicKeyDecryptsWithItsPrivateKey()
 		{
@@ -19,13 +15,13 @@ namespace LANNERIX.Tests
 
 			string sEncrypted = new Certificate("TESTPRACTICE1").ServerPublicKey.EncryptToBase64(rgbData);
 
-			Assert.Equal(rgbData, new ClientPrivateKey(ServerKeyPair).DecryptFromBase64(sEncrypted));
+			Assert.Equal(rgbData, new ClientPrivateKey(StandIn.ServerKeyPair).DecryptFromBase64(sEncrypted));
 		}
 
 		[Fact]
 		public void ASignatureVerifiesOnlyForTheValuesSigned()
 		{
-			string sSignature64 = new ClientPrivateKey(ServerKeyPair).GetSignature64("token", "7");
+			string sSignature64 = new ClientPrivateKey(StandIn.ServerKeyPair).GetSignature64("token", "7");
 			Certificate cert = new Certificate("TESTPRACTICE1");
 
 			Assert.True(cert.VerifySignedData("token,7", sSignature64));

@@ -137,11 +137,7 @@ namespace Stubs
 								string sOperation = xr.LocalName;
 								XmlSerializer[] serializers = _Serializers[sOperation];
 								object[] parameters = (object[])serializers[0].Deserialize(xr);
-								object result;
-								lock (_Tokens)
-								{
-									result = GetType().GetMethod(sOperation).Invoke(this, parameters);
-								}
+								object result = GetType().GetMethod(sOperation).Invoke(this, parameters);
 								Console.WriteLine("{0:HH:mm:ss} {1}", DateTime.Now, sOperation);
 								serializers[1].Serialize(xw, new[] { result });
 							}
