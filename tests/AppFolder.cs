@@ -40,7 +40,12 @@ namespace LANNERIX.Tests
 
 		public Process Start(params string[] args)
 		{
-			ProcessStartInfo psi = new ProcessStartInfo("mono", "LANNERIX.Client.Sync.Host.exe " + string.Join(" ", args))
+			return StartCommand("mono", "LANNERIX.Client.Sync.Host.exe " + string.Join(" ", args));
+		}
+
+		public Process StartCommand(string sCommand, string sArguments)
+		{
+			ProcessStartInfo psi = new ProcessStartInfo(sCommand, sArguments)
 			{
 				WorkingDirectory = Folder,
 				UseShellExecute = false,

@@ -5,12 +5,15 @@ namespace LANNERIX.Tests
 {
 	public class StartTests
 	{
-		[Fact]
-		public void ConsoleStartHostsTheApplicationUntilSigtermAndLogsItsErrors()
+		// The console start, and the service way under mono-service as the README starts it
+		[Theory]
+		[InlineData("mono", "LANNERIX.Client.Sync.Host.exe console")]
+		[InlineData("mono-service", "--no-daemon -l:service.lock LANNERIX.Client.Sync.Host.exe")]
+		public void StartHostsTheApplicationUntilSigtermAndLogsItsErrors(string sCommand, string sArguments)
 		{
 			using (AppFolder app = new AppFolder("http://localhost:1/Service.asmx", "TESTPRACTICE1"))
 			{
-				using (Process p = app.Start("console"))
+				using (Process p = app.StartCommand(sCommand, sArguments))
 				{
 					app.WaitForEntry("Task Processor (TESTPRACTICE1): Successfully started 0 tasks.");
 					Assert.False(p.HasExited);

@@ -120,40 +120,48 @@ namespace Stubs
 				{
 					return;
 				}
-				using (HttpListenerResponse response = ctx.Response)
+				// A client that drops its connection (its AppDomain unloaded mid-request) fails only that answer.
+				try
 				{
-					response.ContentType = "text/xml; charset=utf-8";
-					using (XmlWriter xw = XmlWriter.Create(response.OutputStream, new XmlWriterSettings { Encoding = new UTF8Encoding(false) }))
+					using (HttpListenerResponse response = ctx.Response)
 					{
-						xw.WriteStartElement("soap", "Envelope", SoapNamespace);
-						xw.WriteStartElement("soap", "Body", SoapNamespace);
-						try
+						response.ContentType = "text/xml; charset=utf-8";
+						using (XmlWriter xw = XmlWriter.Create(response.OutputStream, new XmlWriterSettings { Encoding = new UTF8Encoding(false) }))
 						{
-							using (XmlReader xr = XmlReader.Create(ctx.Request.InputStream))
+							xw.WriteStartElement("soap", "Envelope", SoapNamespace);
+							xw.WriteStartElement("soap", "Body", SoapNamespace);
+							try
 							{
-								xr.ReadToFollowing("Body", SoapNamespace);
-								xr.Read();
-								xr.MoveToContent();
-								string sOperation = xr.LocalName;
-								XmlSerializer[] serializers = _Serializers[sOperation];
-								object[] parameters = (object[])serializers[0].Deserialize(xr);
-								object result = GetType().GetMethod(sOperation).Invoke(this, parameters);
-								Console.WriteLine("{0:HH:mm:ss} {1}", DateTime.Now, sOperation);
-								serializers[1].Serialize(xw, new[] { result });
+								using (XmlReader xr = XmlReader.Create(ctx.Request.InputStream))
+								{
+									xr.ReadToFollowing("Body", SoapNamespace);
+									xr.Read();
+									xr.MoveToContent();
+									string sOperation = xr.LocalName;
+									XmlSerializer[] serializers = _Serializers[sOperation];
+									object[] parameters = (object[])serializers[0].Deserialize(xr);
+									object result = GetType().GetMethod(sOperation).Invoke(this, parameters);
+									Console.WriteLine("{0:HH:mm:ss} {1}", DateTime.Now, sOperation);
+									serializers[1].Serialize(xw, new[] { result });
+								}
 							}
-						}
-						catch (Exception ex)
-						{
-							Console.WriteLine(ex);
-							response.StatusCode = 500;
-							xw.WriteStartElement("soap", "Fault", SoapNamespace);
-							xw.WriteElementString("faultcode", "soap:Server");
-							xw.WriteElementString("faultstring", (ex.InnerException ?? ex).Message);
+							catch (Exception ex)
+							{
+								Console.WriteLine(ex);
+								response.StatusCode = 500;
+								xw.WriteStartElement("soap", "Fault", SoapNamespace);
+								xw.WriteElementString("faultcode", "soap:Server");
+								xw.WriteElementString("faultstring", (ex.InnerException ?? ex).Message);
+								xw.WriteEndElement();
+							}
+							xw.WriteEndElement();
 							xw.WriteEndElement();
 						}
-						xw.WriteEndElement();
-						xw.WriteEndElement();
 					}
+				}
+				catch (Exception ex)
+				{
+					Console.WriteLine("{0:HH:mm:ss} answer failed: {1}", DateTime.Now, ex.Message);
 				}
 			}
 		}

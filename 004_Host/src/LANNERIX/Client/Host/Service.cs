@@ -277,6 +277,8 @@ namespace LANNERIX.Client.Host
                 // Lets the new domain probe the service's own base directory for assemblies, so
                 // the client's assemblies resolve from there.
                 adSetup.PrivateBinPath = AppDomain.CurrentDomain.BaseDirectory;
+                adSetup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
+                adSetup.ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
 
                 /* Create a new AppDomain object */
                 _AppDomain = AppDomain.CreateDomain("ClientApplication", null, adSetup);
