@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using LANNERIX.Client.Common;
 using Xunit;
 using Certificate = LANNERIX.Client.Sync.Business.Certificate;
@@ -26,6 +27,9 @@ namespace LANNERIX.Tests
 
 			Assert.True(cert.VerifySignedData("token,7", sSignature64));
 			Assert.False(cert.VerifySignedData("token,8", sSignature64));
+
+			string sSigned = new ClientPrivateKey(StandIn.ServerKeyPair).GetSignedString("token,7");
+			Assert.True(cert.VerifySignedData("token,7", Convert.ToBase64String(Encoding.GetEncoding("iso-8859-1").GetBytes(sSigned))));
 		}
 	}
 }

@@ -95,5 +95,19 @@ namespace LANNERIX.Tests
 			Assert.Equal(new[] { "b.txt", "held.txt" }, Names(Outbound));
 			Assert.Equal(new[] { "a.txt" }, Names(Archive));
 		}
+
+		[Fact]
+		public void ABatchThatCannotBeArchivedEndsTheScan()
+		{
+			Write(Outbound, "a.txt", TimeSpan.FromMinutes(2));
+			Write(Outbound, "b.txt", TimeSpan.FromMinutes(1));
+			Directory.Delete(Archive);
+
+			Start(1);
+
+			Host.WaitForEntry("Folder Monitor: The following error occurred while processing a file list");
+			Assert.Equal(new[] { "a.txt" }, Names(Server.Results(K1, "FM").Single()));
+			Assert.Equal(new[] { "a.txt", "b.txt" }, Names(Outbound));
+		}
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using LANNERIX.Client.Sync.Business;
 using LANNERIX.Client.Sync.Shared;
 using Xunit;
@@ -54,6 +55,13 @@ namespace LANNERIX.Tests
 		{
 			Assert.Equal(new DateTime(2026, 2, 10), new RecurrenceMonthlyRelative { RecurrenceOffset = 1, WeekOfMonth = 1, DayOfWeek = 2 }.CalculateNextDate(Friday));
 			Assert.Equal(new DateTime(2026, 2, 24), new RecurrenceMonthlyRelative { RecurrenceOffset = 1, WeekOfMonth = 4, DayOfWeek = 2 }.CalculateNextDate(Friday));
+
+			DateTime dtStart = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(3);
+			DateTime dtNextMonth = dtStart.AddMonths(1);
+			while (dtNextMonth.DayOfWeek != dtStart.DayOfWeek)
+				dtNextMonth = dtNextMonth.AddDays(1);
+			Assert.Equal(dtStart, new RecurrenceMonthlyRelative { DateStart = dtStart, RecurrenceOffset = 2, DayOfWeek = (int)dtStart.DayOfWeek }.CalculateInitialDate());
+			Assert.Equal(dtNextMonth, new RecurrenceMonthlyRelative { DateStart = dtStart.AddDays(1), RecurrenceOffset = 2, DayOfWeek = (int)dtStart.DayOfWeek }.CalculateInitialDate());
 		}
 
 		[Fact]
@@ -68,7 +76,7 @@ namespace LANNERIX.Tests
 
 		private class RunTimes : RecurringData
 		{
-			public RunTimes(RecurrenceBase rb) : base(null, "T", new TaskBase { Recurrence = rb })
+			public RunTimes(RecurrenceBase rb) : base(new Certificate("TESTPRACTICE1"), "T", new TaskBase { Recurrence = rb })
 			{
 			}
 
@@ -90,11 +98,26 @@ namespace LANNERIX.Tests
 			Assert.Equal(new DateTime(2026, 1, 5, 14, 0, 0), weekly.Next(new DateTime(2026, 1, 5, 8, 0, 0)));
 			Assert.Equal(new DateTime(2026, 1, 12, 8, 0, 0), weekly.Next(new DateTime(2026, 1, 5, 14, 0, 0)));
 
-			DateTime dtFirstMonday = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(1);
-			while (dtFirstMonday.DayOfWeek != DayOfWeek.Monday)
-				dtFirstMonday = dtFirstMonday.AddDays(1);
-			RunTimes monthly = new RunTimes(new RecurrenceMonthlyRelative { RecurrenceOffset = 1, WeekOfMonth = 0, DayOfWeek = 1, TimeInfo = "08:00:00,15:00:00,06:00:00" });
-			Assert.Equal(dtFirstMonday.AddHours(8), monthly.First());
+			DateTime dtLastThisMonth = DateTime.Today;
+			while (dtLastThisMonth.AddDays(7).Month == DateTime.Today.Month)
+				dtLastThisMonth = dtLastThisMonth.AddDays(7);
+			RunTimes monthly = new RunTimes(new RecurrenceMonthlyRelative { RecurrenceOffset = 1, WeekOfMonth = 4, DayOfWeek = (int)DateTime.Today.DayOfWeek, TimeInfo = "23:59:00,23:59:00,00:00:00" });
+			Assert.Equal(dtLastThisMonth.Add(new TimeSpan(23, 59, 0)), monthly.First());
+		}
+
+		[Fact]
+		public void ARunMoreThanAWeekAwayKeepsItsTimeThroughEachRecheckAndARecheckAfterStopDoesNothing()
+		{
+			MethodInfo miTimerCallback = typeof(RecurringTask).GetMethod("TimerCallback", BindingFlags.NonPublic | BindingFlags.Instance);
+			FieldInfo fiNextRunTime = typeof(RecurringTask).GetField("_NextRunTime", BindingFlags.NonPublic | BindingFlags.Instance);
+			RunTimes daily = new RunTimes(new RecurrenceDaily { DateStart = DateTime.Today.AddDays(20), RecurrenceOffset = 30 });
+
+			daily.Start(new RecordingHost());
+			miTimerCallback.Invoke(daily, new object[] { null });
+			Assert.Equal(DateTime.Today.AddDays(20), fiNextRunTime.GetValue(daily));
+
+			daily.Stop();
+			miTimerCallback.Invoke(daily, new object[] { null });
 		}
 	}
 }

@@ -67,9 +67,9 @@ namespace LANNERIX.Client.Common
         public string GetSignedString(string data)
         {
             var bytes = GetSignedBytes(data);
-            // Signature bytes are arbitrary, so reading them as UTF-8 may replace invalid
-            // sequences and lose data.
-            return _Encoding.GetString(bytes);
+            // Signature bytes are arbitrary, so each byte becomes one Latin-1 character and the
+            // string turns back into the same bytes.
+            return Encoding.GetEncoding("iso-8859-1").GetString(bytes);
         }
 
         public string GetSignedStringBase64(string data)

@@ -547,26 +547,28 @@ namespace LANNERIX.Client.Sync.Business
 
 				string sEventLogSourceName = _ClientApplicationHost.EventLogSource;
 
-				EventLog el = new EventLog(EventLog.LogNameFromSourceName(sEventLogSourceName, "."), ".", sEventLogSourceName);
-				EventLogEntryCollection eleList = el.Entries;
-
-				int ele = eleList.Count;
-
-				// Reads from the newest entry back, keeping only this source's entries until
-				// EntryCount are found or the log runs out; zero or fewer gives an empty list.
-				while (iEntries > 0 && ele > 0)
+				using (EventLog el = new EventLog(EventLog.LogNameFromSourceName(sEventLogSourceName, "."), ".", sEventLogSourceName))
 				{
-					EventLogEntry entry = eleList[--ele];
-					if (entry.Source.Equals(sEventLogSourceName, StringComparison.OrdinalIgnoreCase))
+					EventLogEntryCollection eleList = el.Entries;
+
+					int ele = eleList.Count;
+
+					// Reads from the newest entry back, keeping only this source's entries until
+					// EntryCount are found or the log runs out; zero or fewer gives an empty list.
+					while (iEntries > 0 && ele > 0)
 					{
-						iEntries--;
-						eel.Add(new EventEntry()
+						EventLogEntry entry = eleList[--ele];
+						if (entry.Source.Equals(sEventLogSourceName, StringComparison.OrdinalIgnoreCase))
 						{
-							EntryType = entry.EntryType,
-							Index = entry.Index,
-							Message = entry.Message,
-							TimeGenerated = entry.TimeGenerated
-						});
+							iEntries--;
+							eel.Add(new EventEntry()
+							{
+								EntryType = entry.EntryType,
+								Index = entry.Index,
+								Message = entry.Message,
+								TimeGenerated = entry.TimeGenerated
+							});
+						}
 					}
 				}
 

@@ -411,9 +411,10 @@ namespace LANNERIX.Client.Sync.Business
             }
             catch (Exception ex)
             {
-                // A failed move stops the rest of the batch; files not moved are still in the
-                // folder and may be sent again.
+                // A failed move stops the rest of the batch and fails it, which ends the scan; files
+                // not moved are still in the folder and may be sent again.
                 _ClientApplicationHost.AddEntry(String.Format("Folder Monitor: The following error occurred while moving a file list: {0}", ex.ToString()), System.Diagnostics.EventLogEntryType.Error);
+                throw;
             }
         }
 

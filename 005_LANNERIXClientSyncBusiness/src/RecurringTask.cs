@@ -61,7 +61,10 @@ namespace LANNERIX.Client.Sync.Business
         {
             if (_SkipProcessTask) // skips when the timer only lapsed to recalculate the wait
             {
-                UpdateTimer();
+                // Taken like Stop takes it, so a stopped task's disposed timer is not armed again.
+                lock (_lockProcessing)
+                    if (_Timer != null)
+                        UpdateTimer();
                 return;
             }
 
@@ -98,7 +101,6 @@ namespace LANNERIX.Client.Sync.Business
             {
                 tsWait = TimeSpan.FromDays(7);
                 _SkipProcessTask = true;    // task won't be processed when these 7 days lapse, the wait is recalculated instead
-                _NextRunTime = CalculateNextRunTime(dtCurrentTime); // calculate next run time from the current time
             }
             else
             {

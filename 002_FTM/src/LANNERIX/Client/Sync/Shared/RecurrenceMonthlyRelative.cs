@@ -36,9 +36,12 @@ namespace LANNERIX.Client.Sync.Shared
 
 		public override DateTime CalculateInitialDate()
 		{
-			// Starting from yesterday lets CalculateNextDate move by RecurrenceOffset months from
-			// the current month.
-			return CalculateNextDate(DateTime.Today.AddDays(-1));
+			// The occurrence in the month of today, or of a later start date; CalculateNextDate moves
+			// RecurrenceOffset months on, so it starts that many months back. One already passed
+			// gives the next month's.
+			DateTime dtFrom = (DateStart.Date > DateTime.Today) ? DateStart.Date : DateTime.Today;
+			DateTime dtNext = CalculateNextDate(dtFrom.AddMonths(-RecurrenceOffset));
+			return (dtNext < dtFrom) ? CalculateNextDate(dtFrom.AddMonths(1 - RecurrenceOffset)) : dtNext;
 		}
 
 		#endregion Methods - Virtual

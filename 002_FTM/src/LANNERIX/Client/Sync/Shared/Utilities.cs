@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -32,7 +33,7 @@ namespace LANNERIX.Client.Sync.Shared
                     {
                         // Scans only the assembly that declares the base type, and the base type
                         // itself is included because it is assignable from itself.
-                        _InheritanceDictionary.Add(tBase, tBase.Assembly.GetTypes().Where(tTest =>
+                        _InheritanceDictionary.TryAdd(tBase, tBase.Assembly.GetTypes().Where(tTest =>
                         {
                             return tBase.IsAssignableFrom(tTest);
                         }).ToList());
@@ -46,7 +47,7 @@ namespace LANNERIX.Client.Sync.Shared
         public delegate XmlSerializer CreateSerializerDelegate();
 
         private static readonly object _lock = new object();
-        private static Dictionary<Type, List<Type>> _InheritanceDictionary = new Dictionary<Type, List<Type>>();
+        private static ConcurrentDictionary<Type, List<Type>> _InheritanceDictionary = new ConcurrentDictionary<Type, List<Type>>();
 
         public static string Serialize(CreateSerializerDelegate csd, object o)
         {

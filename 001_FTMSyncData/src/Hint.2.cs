@@ -1,9 +1,0 @@
-using System;
-
-namespace FTM.Sync.Data
-{
-    public class Hint : Identity
-    {
-        public Guid FtmGuid { get; set; }
-    }
-}
