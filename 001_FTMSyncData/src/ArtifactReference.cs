@@ -73,42 +73,36 @@ namespace FTM.Sync.Data
         }
 
         /// <summary>
-        /// Returns a copy of the values, so XML reading must go through the setter and not by
-        /// adding to the returned list.
+        /// Returns a copy of the values as an array, so XML reading collects the items and hands
+        /// them to the setter instead of adding to the returned copy.
         /// </summary>
         [XmlElement("aref")]
-        public List<FactReference> _FactReferences_FOR_XML_ONLY
+        public FactReference[] _FactReferences_FOR_XML_ONLY
         {
-            get { return new List<FactReference>(this.factReferences.Values); }
+            get { return new List<FactReference>(this.factReferences.Values).ToArray(); }
             set
             {
-                // Unlike AddFactReference, the setter keys by Id, not AmtId, and keeps the first
-                // of any duplicate Ids.
+                // Keyed as AddFactReference keys them, by AmtId or else Id, keeping the first of
+                // any duplicate key. XML with no aref elements passes null.
                 this.factReferences.Clear();
-                foreach (var fctRef in value)
+                foreach (var fctRef in value ?? new FactReference[0])
                 {
-                    if (!this.factReferences.ContainsKey(fctRef.Id))
-                    {
-                        this.factReferences.Add(fctRef.Id, fctRef);
-                    }
+                    this.AddFactReference(fctRef);
                 }
             }
         }
 
         [XmlElement("cref")]
-        public List<CitationReference> _CitationReferences_FOR_XML_ONLY
+        public CitationReference[] _CitationReferences_FOR_XML_ONLY
         {
-            get { return new List<CitationReference>(this.citationReferences.Values); }
+            get { return new List<CitationReference>(this.citationReferences.Values).ToArray(); }
             set
             {
-                // Same as for facts: keyed by Id here, and a later duplicate Id is skipped.
+                // Same as for facts: keyed as AddCitationReference keys them.
                 this.citationReferences.Clear();
-                foreach (var citRef in value)
+                foreach (var citRef in value ?? new CitationReference[0])
                 {
-                    if (!this.citationReferences.ContainsKey(citRef.Id))
-                    {
-                        this.citationReferences.Add(citRef.Id, citRef);
-                    }
+                    this.AddCitationReference(citRef);
                 }
             }
         }

@@ -2,6 +2,9 @@ using System;
 
 namespace FTM.Sync.Data
 {
+    /// <summary>
+    /// Helpers for the lenient comparisons used by the equality methods across the data model.
+    /// </summary>
     public static class ComparisonUtils
     {
         /// <summary>
@@ -66,6 +69,26 @@ namespace FTM.Sync.Data
             // Reached when exactly one side is null or empty. For example, null against "a" is
             // false.
             return false;
+        }
+
+        /// <summary>
+        /// Hash code that agrees with AreValuesEqual: null and blank values hash alike, and case,
+        /// spaces and commas are ignored.
+        /// </summary>
+        internal static int GetValueHashCode(string value)
+        {
+            if (string.IsNullOrEmpty(value))
+            {
+                return 0;
+            }
+
+            foreach (var v in invalidCharacters)
+            {
+                value = value.Replace(v, string.Empty);
+            }
+
+            return string.IsNullOrWhiteSpace(value) ? 0 :
+                StringComparer.InvariantCultureIgnoreCase.GetHashCode(value);
         }
 
         internal static bool AreArtifactExtensionsEqual(string expected, string actual)

@@ -5,6 +5,10 @@ using System.Xml.Serialization;
 
 namespace FTM.Sync.Data
 {
+    /// <summary>
+    /// Sources reach XML only through the oddly named list. The Sources property is read-only and
+    /// points to the same list.
+    /// </summary>
     [XmlType("tree")]
     public class ExtraData : Identity
     {

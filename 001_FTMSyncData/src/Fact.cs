@@ -152,6 +152,9 @@ namespace FTM.Sync.Data
                 {
                     equals = Place.Equals(other.Place);
                 }
+
+                // NOTE: Citation and Note are currently set at the Person level in mobile, so don't want to compare here
+                //       if we somehow get it passed in here
             }
             return equals;
         }

@@ -102,7 +102,8 @@ namespace FTM.Sync.Data
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            // Hashes AmtId the way Equals compares it, so equal identities hash alike.
+            return ComparisonUtils.GetValueHashCode(this.AmtId);
         }
    }
 }

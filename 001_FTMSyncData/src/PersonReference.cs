@@ -2,6 +2,9 @@ using System;
 
 namespace FTM.Sync.Data
 {
+    /// <summary>
+    /// References match on Id alone; no other Identity state is compared.
+    /// </summary>
     public class PersonReference : Identity, IEquatable<PersonReference>
     {
         public override bool Equals(object other)

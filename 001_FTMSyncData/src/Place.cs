@@ -29,6 +29,17 @@ namespace FTM.Sync.Data
                 ComparisonUtils.AreValuesEqual(this.Township, other.Township));
         }
 
+        public override int GetHashCode()
+        {
+            // Hashes the six strings the way Equals compares them, so equal places hash alike.
+            return ComparisonUtils.GetValueHashCode(this.Value) ^
+                ComparisonUtils.GetValueHashCode(this.City) ^
+                ComparisonUtils.GetValueHashCode(this.Country) ^
+                ComparisonUtils.GetValueHashCode(this.County) ^
+                ComparisonUtils.GetValueHashCode(this.State) ^
+                ComparisonUtils.GetValueHashCode(this.Township);
+        }
+
         [XmlIgnore]
         public string Country { get; set; }
 

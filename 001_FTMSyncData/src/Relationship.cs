@@ -3,6 +3,10 @@ using System.Xml.Serialization;
 
 namespace FTM.Sync.Data
 {
+    /// <summary>
+    /// A Relationship compares by Identity, nature and role exactly, and by source and target
+    /// leniently.
+    /// </summary>
     [XmlType("r")]
     public class Relationship : Identity, IEquatable<Relationship>
     {

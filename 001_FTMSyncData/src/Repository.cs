@@ -4,6 +4,9 @@ using System.Xml.Serialization;
 
 namespace FTM.Sync.Data
 {
+    /// <summary>
+    /// Repository equality includes the note and the contact fields but not IsPrivate.
+    /// </summary>
     [DebuggerDisplay("ClientId: {ClientId}, AmtId: {AmtId}, Name: {Name}, Operation: {Operation} ")]
     public class Repository : Identity, IEquatable<Repository>
     {

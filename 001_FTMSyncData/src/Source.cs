@@ -81,15 +81,23 @@ namespace FTM.Sync.Data
         [XmlIgnore]
         public bool ReadOnly { get; set; }
 
+        // This is the wordprocessed title to follow on the title template
+        // (not to be confused with the root tree/Source field Title above)
         [XmlElement("title")]
         public string TitleExtraData { get; set; }
 
+        // Which template is the source is based on (if any)
         [XmlElement("templateType")]
         public int TemplateType { get; set; }
 
+        // This is a string containing the template source data which can be
+        // user identified, parsed server side or by loosely coupled clients
         [XmlElement("templateData")]
         public string TemplateData { get; set; }
 
+        // Comments like Notes is simply stored as text and whatever markup the 
+        // entry had.  To be useful (such as when exporting to GEDCOM) it should
+        // be plain text.
         [XmlElement("comments")]
         public string Comments { get; set; }
         
