@@ -178,11 +178,12 @@ namespace FTM.Sync.Shared
         }
         public static DateTime GetLatestSyncLogDate(Guid ftmId)
         {
-            return CollectFiles(ftmId).Max(path =>
+            // DateTime.MinValue when no sync log zip is found.
+            return CollectFiles(ftmId).Select(path =>
             {
                 FileInfo fi = new FileInfo(path);
                 return fi.CreationTime;
-            });
+            }).DefaultIfEmpty().Max();
         }
         public static IEnumerable<string> GetLatestSyncLog(Guid ftmId)
         {
@@ -265,7 +266,7 @@ namespace FTM.Sync.Shared
         /// </summary>
         public static bool PackageFiles(IEnumerable<string> paths, string savePath)
         {
-            if (paths.Count() < 0)
+            if (paths.Count() <= 0)
                 return false;
 
             if (File.Exists(savePath))

@@ -218,15 +218,15 @@ namespace FTM.Sync.Shared
         }
 
         /// <summary>
-        /// Throws InvalidOperationException when paths is empty.
+        /// Gives DateTime.MinValue when paths is empty.
         /// </summary>
         private static DateTime GetMaxFileCreationTime(IEnumerable<string> paths)
         {
-            return paths.Max((path) =>
+            return paths.Select((path) =>
             {
                 var fileInfo = new FileInfo(path);
                 return fileInfo.CreationTime;
-            });
+            }).DefaultIfEmpty().Max();
         }
 
         public static ErrorFilesPaths GetLatestSyncLog(Guid ftmId)

@@ -146,9 +146,12 @@ namespace FTM.Sync.Shared
             {
                 // Entries are matched by substring, so when several names match, the last one
                 // extracted wins. A path is set back to null if no file appears on disk after
-                // extraction.
+                // extraction. An entry whose name leads outside the temp folder is skipped.
+                string extractRoot = Path.GetFullPath(_tempExtractPath) + Path.DirectorySeparatorChar;
                 foreach (var ze in zip.Entries)
                 {
+                    if (!Path.GetFullPath(Path.Combine(_tempExtractPath, ze.FileName)).StartsWith(extractRoot, StringComparison.OrdinalIgnoreCase))
+                        continue;
                     if (ze.FileName.Contains("_multi.sync"))
                     {
                         ze.Extract(_tempExtractPath, ExtractExistingFileAction.OverwriteSilently);
@@ -190,8 +193,8 @@ namespace FTM.Sync.Shared
             catch {}
         }
         /// <summary>
-        /// With no extra-data XML this always leaves a fresh, empty ExtraData. XmlResolver is null
-        /// so external resources referenced by the XML are not fetched.
+        /// With no extra-data XML this always leaves a fresh, empty ExtraData. DTDs are refused and
+        /// XmlResolver is null, so external resources referenced by the XML are not fetched.
         /// </summary>
         private void DeserializeExtraData()
         {
@@ -200,7 +203,7 @@ namespace FTM.Sync.Shared
                 return;
 
             using (var fs = new FileStream(_fileExtraDataXml, FileMode.Open) )
-            using (XmlReader r = new XmlTextReader(fs) { XmlResolver = null })
+            using (XmlReader r = new XmlTextReader(fs) { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null })
             {
                     _extraData = _extraDataSerializer.Deserialize(r) as ExtraData;
             }

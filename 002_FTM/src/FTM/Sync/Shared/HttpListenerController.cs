@@ -41,14 +41,15 @@ namespace FTM.Sync.Shared
                 {
                     // Binding a TcpListener to port 0 lets the system pick a free loopback port.
                     // The port is released right away, so another process may take it before
-                    // HttpListener starts, which is why the loop retries.
-                    if (port == 0)
+                    // HttpListener starts, which is why the loop retries. A preferred port is tried
+                    // first and is kept for the retries while _port still holds it.
+                    if (port == 0 && (_port == 0 || _prefferedPort == 0))
                     {
                         var lisener = new TcpListener(IPAddress.Loopback, port);
                         lisener.Start();
                         _port = ((IPEndPoint)lisener.LocalEndpoint).Port;
                         lisener.Stop();
-                    } else
+                    } else if (port != 0)
                     {
                         _port = port;
                     }
@@ -142,8 +143,8 @@ namespace FTM.Sync.Shared
             {
                 if (canBeCanceled)
                 {
-                    CancelWaitingResponce(httpLAsyncResult);
                     tcs.TrySetCanceled();
+                    CancelWaitingResponce(httpLAsyncResult);
                 }
             });
 
@@ -247,14 +248,16 @@ namespace FTM.Sync.Shared
             }
         }
 
-        // it raise exception in EndGetContext
+        // Stopping the listener ends the pending get with an exception, which the already cancelled
+        // task ignores. The listener stays stopped, so StartListening has to run again before
+        // another wait.
         private void CancelWaitingResponce(IAsyncResult asyncRes)
         {
             if (asyncRes != null && _httpL != null)
             {
                 try
                 {
-                    _httpL.EndGetContext(asyncRes);
+                    _httpL.Stop();
                 }
                 catch (Exception)
                 {

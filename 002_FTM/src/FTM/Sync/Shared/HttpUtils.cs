@@ -18,7 +18,7 @@ namespace FTM.Sync.Shared
             StringBuilder builder = new StringBuilder();
             // Matches calls such as "alert(1)" or "onclick('x')", a function declaration, or an
             // opening tag from the list, ignoring case; "<IMG" also matches.
-            builder.Append("((alert|on\\w+|function\\s+\\w+)\\s*\\(\\s*(['+\\d\\w](,?\\s*['+\\d\\w]*)*)*\\s*\\))"); 
+            builder.Append("((alert|on\\w+|function\\s+\\w+)\\s*\\(\\s*(['+\\d\\w][,'+\\d\\w\\s]*)?\\))"); 
             builder.Append("|(<(script|iframe|embed|frame|frameset|object|img|applet|body|html|style|layer|link|ilayer|meta|bgsound))"); 
 
             _xssChecker = new Regex(builder.ToString(), RegexOptions.Compiled | RegexOptions.IgnoreCase);

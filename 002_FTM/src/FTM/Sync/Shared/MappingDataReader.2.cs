@@ -71,9 +71,8 @@ namespace FTM.Sync.Shared
 					switch (xmlReader.Name)
 					{
 						case "tree":
-							// The tree flag is not passed here, so Version is never filled in from
-							// this call.
-							InitializeAttributes(project);
+							// The tree flag lets Version be filled in from the version attribute.
+							InitializeAttributes(project, true);
 							break;
 						case "p":
 							project.People.Add(ReadPerson());
@@ -101,6 +100,11 @@ namespace FTM.Sync.Shared
 		{
 			var person = new Person();
 			InitializeAttributes(person);
+
+			if (person.IsSelfClosing)
+			{
+				return person;
+			}
 			
 			// Stops at the first end tag, which is the end of the person as long as each child
 			// reader consumes its own end tag.
@@ -219,8 +223,13 @@ namespace FTM.Sync.Shared
 			var citation = new Citation();
 			InitializeAttributes(citation);
 
-			// Unlike ReadFact this loop runs even when the element is self-closing, so an empty
-			// citation consumes the next end tag it meets.
+			// As in ReadFact, a self-closing citation has no end tag, so reading on would
+			// consume the next end tag it meets.
+			if (citation.IsSelfClosing)
+			{
+				return citation;
+			}
+
 			while (Read())
 			{
 				if (xmlReader.NodeType == XmlNodeType.Element)
@@ -767,7 +776,8 @@ namespace FTM.Sync.Shared
 		{
 			var error = new ArtifactError();
 			InitializeAttributes(error);
-			error.Message = ReadNextValue();
+			// The reader may sit on an attribute here, where IsEmptyElement is false.
+			error.Message = error.IsSelfClosing ? string.Empty : ReadNextValue();
 			return error;
 		}
 	}

@@ -78,7 +78,7 @@ public class MappingDataReader : TreesData
                 switch (xmlReader.Name)
                 {
                     case "tree":
-                        InitializeAttributes(tree);
+                        InitializeAttributes(tree, true);
                         break;
                     case "p":
                         tree.People.Add(ReadPerson());
@@ -105,13 +105,19 @@ public class MappingDataReader : TreesData
     }
 
     /// <summary>
-    /// There is no self-closing check, and the first end tag reached ends the person. Note, weblink
-    /// and relationship children read attributes only and are expected to be empty elements.
+    /// A self-closing person has no children. Otherwise the first end tag reached ends the person.
+    /// Note, weblink and relationship children read attributes only and are expected to be empty
+    /// elements.
     /// </summary>
     private Person ReadPerson()
     {
          Person person = new Person();
         InitializeAttributes(person);
+
+        if (person.IsSelfClosing)
+        {
+            return person;
+        }
 
         while (Read())
         {
@@ -233,6 +239,12 @@ public class MappingDataReader : TreesData
     {
         Citation citation = new Citation();
         InitializeAttributes(citation);
+
+        // A self-closing citation has no end tag, so reading on would take the person's end tag.
+        if (citation.IsSelfClosing)
+        {
+            return citation;
+        }
 
         // Ref children read attributes only. The loop ends at the first end tag, which for a
         // non-empty ref is its own.
@@ -794,8 +806,9 @@ public class MappingDataReader : TreesData
     {
         ArtifactError error = new ArtifactError();
         InitializeAttributes(error);
-        // The message is the element's text. A self-closing objerr gives an empty message.
-        error.Message = ReadNextValue();
+        // The message is the element's text. A self-closing objerr gives an empty message; the
+        // reader may sit on an attribute here, so IsSelfClosing is checked, not IsEmptyElement.
+        error.Message = error.IsSelfClosing ? string.Empty : ReadNextValue();
         return error;
     }
     #endregion

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 
@@ -9,7 +10,7 @@ namespace FTM.Sync.Shared;
 /// </summary>
 public class MediaManager : IDisposable
 {
-    protected Queue<MediaItem> taskQueue;
+    protected ConcurrentQueue<MediaItem> taskQueue;
 
     private Thread workerThread;
     private TimeSpan waitTimeout;
@@ -17,7 +18,7 @@ public class MediaManager : IDisposable
 
     protected MediaManager()
     {
-        taskQueue = new Queue<MediaItem>();
+        taskQueue = new ConcurrentQueue<MediaItem>();
         workerThread = new Thread(ProcessItems);
         workerThread.Priority = ThreadPriority.Normal;
         workerThread.IsBackground = true;
@@ -49,9 +50,9 @@ public class MediaManager : IDisposable
     {
         while (!isDisposed)
         {
-            MediaItem item = taskQueue.Dequeue();
+            MediaItem item;
 
-            while (taskQueue.Count > 0)
+            while (taskQueue.TryDequeue(out item))
             {
                 try
                 {

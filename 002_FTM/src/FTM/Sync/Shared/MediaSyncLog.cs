@@ -21,6 +21,19 @@ public static class MediaSyncLog
 
     private static readonly object _lockObj = new object();
 
+    public static bool IsLoaded
+    {
+        get
+        {
+            lock (_lockObj)
+            {
+                return _syncLogger != null && _syncLogger.IsLoaded;
+            }
+        }
+    }
+
+    public static DateTime LogStartTime => _lastSyncStart;
+
     /// <summary>
     /// Closes any open logger before building the new one, so the previous session's loose files
     /// are deleted and not left behind.

@@ -124,7 +124,7 @@ namespace FTM.Sync.Shared
             mimeTypeLookup.Add("wps", "application/wps"); // Used by newer versions of MS office such as 2007
             mimeTypeLookup.Add("wks", "application/wks"); // Used by older MS office apps such as word and excel
             mimeTypeLookup.Add("pub", "application/pub");
-            mimeTypeLookup.Add("mcw", "applicatoin/mcw");
+            mimeTypeLookup.Add("mcw", "application/mcw");
             mimeTypeLookup.Add("pages", "application/pages");
             mimeTypeLookup.Add("pps", "application/pps");
             mimeTypeLookup.Add("ppt", "application/ppt");

@@ -129,9 +129,11 @@ namespace FTM.Sync.Shared
         {
             // Reads HKEY_CLASSES_ROOT and returns an empty string when the key or its Extension
             // value is missing.
-            return Microsoft.Win32.Registry.ClassesRoot
-                .OpenSubKey(@"MIME\Database\Content Type\" + contentType, false)
-                ?.GetValue("Extension", null)?.ToString() ?? string.Empty;
+            using (var key = Microsoft.Win32.Registry.ClassesRoot
+                .OpenSubKey(@"MIME\Database\Content Type\" + contentType, false))
+            {
+                return key?.GetValue("Extension", null)?.ToString() ?? string.Empty;
+            }
         }
 
         /// <summary>

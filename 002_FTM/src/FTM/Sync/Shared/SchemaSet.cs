@@ -40,6 +40,7 @@ namespace FTM.Sync.Shared
 			}
             else if (type == SchemaType.IncrementalDownload)
             {
+				schemaStream = assembly.GetManifestResourceStream("FTM.Sync.Data.Schema._21._0.IncrementalDownload.xsd");
             }
 			else if (type == SchemaType.DataMappings)
 			{

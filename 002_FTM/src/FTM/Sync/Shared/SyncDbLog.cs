@@ -72,6 +72,10 @@ namespace FTM.Sync.Shared
 			return _queryLog;
 		}
 
+		/// <summary>
+		/// Stop logging and close the query log
+		/// </summary>
+		/// <returns>File name of the query log or null if there wasn't one that was recording</returns>
 		public static string StopLoggingQueries()
 		{
 			if (_queryLog == null)
@@ -94,6 +98,9 @@ namespace FTM.Sync.Shared
 			return fileName;
 		}
 
+		/// <summary>
+		/// Is a query log actively being written to?
+		/// </summary>
 		public static bool IsQueryLogCreated
 		{
 			get { return _queryLog != null; }

@@ -7,25 +7,13 @@ namespace FTM.Sync.Shared
     {
         public void LogException(Exception exception)
         {
+            // Does not check whether the log is open. Callers can use IsLogOpen first.
             SyncLog.AddLogEntry(exception);
         }
 
         public bool IsLogOpen()
         {
             return SyncLog.IsLoaded;
-        }
-    }
-
-    public class SyncLoggingNotifyee : IExceptionNotifyee
-    {
-        public void HandleException(Exception exception)
-        {
-            // Null exceptions are ignored, and entries are dropped while the sync log is not
-            // loaded.
-            if (exception != null && SyncLog.IsLoaded)
-            {
-                SyncLog.AddLogEntry(exception);
-            }
         }
     }
 }

@@ -78,8 +78,8 @@ namespace FTM.Sync.Shared
         /// </summary>
         public static void ClearRtfControl()
         {
-            // The field is never reset to null after disposal, so a later conversion would use a
-            // disposed control.
+            // The field is reset to null after disposal, so a later conversion creates a new
+            // control.
             if (_richTextBox == null)
             {
                 return;
@@ -93,6 +93,7 @@ namespace FTM.Sync.Shared
                 }
 
                 _richTextBox.Dispose();
+                _richTextBox = null;
             });
 
             FTMApplicationContext.Instance.MainForm.Invoke(task);

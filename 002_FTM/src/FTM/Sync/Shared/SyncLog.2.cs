@@ -20,7 +20,7 @@ namespace FTM.Sync.Shared
         protected static string _lastPrefix = null;
         private static SyncLogger _syncLogger;
 
-        public bool IsLoaded
+        public static bool IsLoaded
         {
             get { return _syncLogger != null && _syncLogger.IsLoaded; }
         }
@@ -50,17 +50,14 @@ namespace FTM.Sync.Shared
             Initialize();
         }
         /// <summary>
-        /// With the same FtmId as last time, the earlier start time and sync type are kept, so file
-        /// and zip names repeat and entries go to the same zip.
+        /// Every call starts a new session now, so file and zip names of an earlier session with
+        /// the same FtmId are not reused.
         /// </summary>
         public static void CreateSyncLog(Guid ftmId, SyncType syncType)
         {
-            if (ftmId != _lastFtmId)
-            {
-                _lastSyncType = syncType;
-                _lastFtmId = ftmId;
-                _lastSyncStart = DateTime.Now;
-            }
+            _lastSyncType = syncType;
+            _lastFtmId = ftmId;
+            _lastSyncStart = DateTime.Now;
             _lastPrefix = null;
             Initialize();
         }
@@ -70,13 +67,10 @@ namespace FTM.Sync.Shared
         /// </summary>
         public static void CreateSyncLog(long treeId)
         {
-            if (_lastTreeId != treeId)
-            {
-                _lastSyncType = SyncType.Incremental;
-                _lastTreeId = treeId;
-                _lastSyncStart = DateTime.Now;
-                _lastFtmId = Guid.Empty;
-            }
+            _lastSyncType = SyncType.Incremental;
+            _lastTreeId = treeId;
+            _lastSyncStart = DateTime.Now;
+            _lastFtmId = Guid.Empty;
             _lastPrefix = null;
             Initialize();
         }
@@ -87,13 +81,10 @@ namespace FTM.Sync.Shared
 		/// </summary>
 		public static void CreateMessageLog(string prefix) 
 		{
-			if (!string.Equals(_lastPrefix, prefix))
-			{
-				_lastPrefix = prefix;
-				_lastSyncStart = DateTime.Now;
-				_lastFtmId = Guid.Empty;
-				_lastTreeId = 0;
-			}
+			_lastPrefix = prefix;
+			_lastSyncStart = DateTime.Now;
+			_lastFtmId = Guid.Empty;
+			_lastTreeId = 0;
 			Initialize();
 		}
 		public static void Close()

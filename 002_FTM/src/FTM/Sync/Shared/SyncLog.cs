@@ -14,57 +14,6 @@ using System.Collections.Concurrent;
 
 namespace FTM.Sync.Shared
 {
-    //class to take care of writing out to a log item
-    internal class SyncLogWriter
-    {
-        private Stream _fileStream;
-        private DataContractSerializer _dataContractSerializer;
-        private XmlDictionaryWriter _xmlDictionartyWriter;
-        public void InitialiseWriting(FtmSyncLog logEntry, string fileLocation)
-        {
-            if (_fileStream == null)
-            {
-                try
-                {
-                    _fileStream = new FileStream(fileLocation, FileMode.Create, FileAccess.Write, FileShare.Read);
-                }//Need to catch any exceptions so some we don't fall over when we can't create the logfile!
-                catch (IOException) { }
-                catch (Exception) { }
-
-                if (_fileStream == null) return;//is the log doing writing it fails horribly?
-
-                _fileStream = Stream.Synchronized(_fileStream);
-
-                _dataContractSerializer = new DataContractSerializer(logEntry.GetType());
-                _xmlDictionartyWriter = XmlDictionaryWriter.CreateTextWriter(_fileStream);
-                _xmlDictionartyWriter.WriteStartDocument(true);
-                _xmlDictionartyWriter.WriteStartElement("SyncLog");
-                _xmlDictionartyWriter.WriteAttributeString("appVersion", Assembly.GetExecutingAssembly().GetName().Version.ToString());
-            }
-            _dataContractSerializer.WriteStartObject(_xmlDictionartyWriter, logEntry);
-            _dataContractSerializer.WriteObjectContent(_xmlDictionartyWriter, logEntry);
-            _dataContractSerializer.WriteEndObject(_xmlDictionartyWriter);
-            _xmlDictionartyWriter.Flush();
-            _fileStream.Flush();
-        }
-        public void CloseWriting()
-        {
-            if (_fileStream != null)
-            {
-                using (_fileStream)
-                {
-                    _xmlDictionartyWriter.WriteEndElement();
-                    _xmlDictionartyWriter.WriteEndDocument();
-                    _xmlDictionartyWriter.Flush();
-                    _fileStream.Flush();
-                }
-
-                _fileStream = null;
-            }
-        }
-        public bool HasFileStream { get { return _fileStream != null; } }
-    }
-
     //class to take care of log related stuff.
     public class SyncLogger
     {
@@ -513,36 +462,27 @@ namespace FTM.Sync.Shared
         }
         public static void CreateSyncLog(Guid ftmId, SyncType syncType)
         {
-            if (ftmId != _lastFtmId)
-            {
-                _lastSyncType = syncType;
-                _lastFtmId = ftmId;
-                _lastSyncStart = DateTime.Now;
-            }
+            _lastSyncType = syncType;
+            _lastFtmId = ftmId;
+            _lastSyncStart = DateTime.Now;
             _lastPrefix = null;
             Initialize();
         }
         public static void CreateSyncLog(long treeId)
         {
-            if (_lastTreeId != treeId)
-            {
-                _lastSyncType = SyncType.Download;
-                _lastTreeId = treeId;
-                _lastSyncStart = DateTime.Now;
-                _lastFtmId = Guid.Empty;
-            }
+            _lastSyncType = SyncType.Download;
+            _lastTreeId = treeId;
+            _lastSyncStart = DateTime.Now;
+            _lastFtmId = Guid.Empty;
             _lastPrefix = null;
             Initialize();
         }
         public static void CreateMessageLog(string prefix)
         {
-            if (!String.Equals(_lastPrefix, prefix))
-            {
-                _lastPrefix = prefix;
-                _lastSyncStart = DateTime.Now;
-                _lastFtmId = Guid.Empty;
-                _lastTreeId = 0;
-            }
+            _lastPrefix = prefix;
+            _lastSyncStart = DateTime.Now;
+            _lastFtmId = Guid.Empty;
+            _lastTreeId = 0;
             Initialize();
         }
         public static void Close()

@@ -154,6 +154,9 @@ namespace FTM.Sync.Shared
         {
             lock (_lockObject)
             {
+                // An entry that waited for the lock while the log closed would reopen and
+                // truncate the closed file.
+                if (!_isLoaded) return;
                 logWriter.InitialiseWriting(lastLogEntry, fileLocation);
                 AddToZip(fileLocation);
             }

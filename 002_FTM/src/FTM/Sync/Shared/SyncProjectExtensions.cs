@@ -6,6 +6,7 @@ namespace FTM.Sync.Shared
 {
     public static class SyncProjectExtensions
     {
+        // Counts the people in the project changes that are marked as deleted.
         public static int GetCountOfDeletedPeople(this Project changes, bool includeRelationships, IsRelationshipChanged isRelationshipChangedDelegate)
         {
             // Counts people marked Delete, skipping null entries; a null project or an empty

@@ -138,8 +138,8 @@ namespace FTM.Sync.Shared
 					// reads back.
 					var serializer = new DataContractSerializer(syncProjects.GetType());
 
-					// File.Create truncates, so a failed write can leave a partial file; errors
-					// are swallowed.
+					// File.Create truncates, so a failed write can leave a partial file; the error
+					// is passed on to the caller.
 					using (var stream = File.Create(fileLocation))
 					{
 						serializer.WriteObject(stream, syncProjects);
@@ -147,6 +147,7 @@ namespace FTM.Sync.Shared
 				}
 				catch
 				{
+					throw;
 				}
 			}
 		}
@@ -175,7 +176,8 @@ namespace FTM.Sync.Shared
 				else fileLocation = Path.Combine(FileUtils.TempDirectory, TempProjectsFileName);
 				syncProjects = null;
 
-				// A missing, unreadable or corrupt file leaves the set empty instead of throwing.
+				// A missing file leaves the set empty. A file that exists but cannot be read throws,
+				// so it is never saved over with an empty set.
 				try
 				{
 					if (FileUtils.Exists(fileLocation))
@@ -189,6 +191,7 @@ namespace FTM.Sync.Shared
 				}
 				catch
 				{
+					throw;
 				}
 
 				if (syncProjects == null)

@@ -102,7 +102,7 @@ namespace FTM.Sync.Shared
             _FactTypeFactTokenLookup.Add(FactTypeID.naminfcre, FactTokenName.NAMINFCRE);
             _FactTypeFactTokenLookup.Add(FactTypeID.naminfind, FactTokenName.NAMINFIND);
             _FactTypeFactTokenLookup.Add(FactTypeID.naminfupd, FactTokenName.NAMINFUPD);
-            _FactTypeFactTokenLookup.Add(FactTypeID.nameupd, FactTokenName.NATU);
+            _FactTypeFactTokenLookup.Add(FactTypeID.nameupd, FactTokenName.NAMEUPD);
             _FactTypeFactTokenLookup.Add(FactTypeID.naturalization, FactTokenName.NATU);
             _FactTypeFactTokenLookup.Add(FactTypeID.nickname, FactTokenName.NICK);
             _FactTypeFactTokenLookup.Add(FactTypeID.nobility, FactTokenName.NOBILITY);

@@ -18,6 +18,7 @@ namespace FTM.Sync.Shared
 		// State variables...
 		private Dictionary<string, TreeStats> _treeStatsLookup;
 		private string _filePath;
+		private bool _loadFailed;
 
 		/// <summary>
 		/// The file is read once here. Later edits live only in memory until UpdateProject,
@@ -65,13 +66,13 @@ namespace FTM.Sync.Shared
 		}
 
 		/// <summary>
-		/// A missing entry is always created and added to the map, whatever createIfNotFound says.
-		/// It is not written to disk until a later save.
+		/// A missing entry is created and added to the map only when createIfNotFound is true;
+		/// otherwise null is returned. It is not written to disk until a later save.
 		/// </summary>
 		private TreeStats FindProject(string tid, bool createIfNotFound)
 		{
 			TreeStats ts = null;
-			if (!_treeStatsLookup.TryGetValue(tid, out ts))
+			if (!_treeStatsLookup.TryGetValue(tid, out ts) && createIfNotFound)
 			{
 				// Create a new TreeStats object...
 				ts = new TreeStats();
@@ -142,12 +143,14 @@ namespace FTM.Sync.Shared
 
 		/// <summary>
 		/// Any failure while writing is swallowed, so the caller is never told that a save did not
-		/// happen.
+		/// happen. A file that existed but could not be read is not overwritten.
 		/// </summary>
 		public void SaveChanges()
 		{
 			lock(_lockObject)
 			{
+				if (_loadFailed)
+					return;
 				try
 				{
 					this.Serialize();
@@ -162,7 +165,7 @@ namespace FTM.Sync.Shared
 		private void LoadProjects()
 		{
 			// On a missing, empty or unreadable file, or on any error while reading, the map
-			// starts out empty rather than throwing.
+			// starts out empty rather than throwing; after a read error the file is not saved over.
 			lock(_lockObject)
 			{
 				// Clear the existing dictionary...
@@ -192,6 +195,7 @@ namespace FTM.Sync.Shared
 				}
 				catch(Exception)
 				{
+					_loadFailed = true;
 				}
 
 				// Did it create...

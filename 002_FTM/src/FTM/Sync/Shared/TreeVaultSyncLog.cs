@@ -73,49 +73,39 @@ public class TreeVaultSyncLog
     }
 
     /// <summary>
-    /// Calling again with the same id keeps the earlier start time and sync type, and the syncType
-    /// argument is then ignored. A different id starts a new session now.
+    /// Every call starts a new session now, also with the same id as before.
     /// </summary>
     public static void CreateSyncLog(Guid ftmId, SyncType syncType)
     {
-        if (ftmId != _lastFtmId)
-        {
-            _lastSyncType = syncType;
-            _lastFtmId = ftmId;
-            _lastSyncStart = DateTime.Now;
-        }
+        _lastSyncType = syncType;
+        _lastFtmId = ftmId;
+        _lastSyncStart = DateTime.Now;
         _lastPrefix = null;
         Initialize();
     }
 
     /// <summary>
-    /// Same rule keyed on treeId. Switching trees forces Desktop and clears the FtmId.
+    /// Same rule keyed on treeId. The sync type is Desktop and the FtmId is cleared.
     /// </summary>
     public static void CreateSyncLog(long treeId)
     {
-        if (_lastTreeId != treeId)
-        {
-            _lastSyncType = SyncType.Desktop;
-            _lastTreeId = treeId;
-            _lastSyncStart = DateTime.Now;
-            _lastFtmId = Guid.Empty;
-        }
+        _lastSyncType = SyncType.Desktop;
+        _lastTreeId = treeId;
+        _lastSyncStart = DateTime.Now;
+        _lastFtmId = Guid.Empty;
         _lastPrefix = null;
         Initialize();
     }
 
     /// <summary>
-    /// Same rule keyed on the prefix. A new prefix clears both the tree id and the FtmId.
+    /// Same rule keyed on the prefix. It clears both the tree id and the FtmId.
     /// </summary>
     public static void CreateMessageLog(string prefix)
     {
-        if (_lastPrefix != prefix)
-        {
-            _lastPrefix = prefix;
-            _lastSyncStart = DateTime.Now;
-            _lastFtmId = Guid.Empty;
-            _lastTreeId = 0;
-        }
+        _lastPrefix = prefix;
+        _lastSyncStart = DateTime.Now;
+        _lastFtmId = Guid.Empty;
+        _lastTreeId = 0;
         Initialize();
     }
 

@@ -79,67 +79,73 @@ namespace FTM.Sync.Shared
             settings.OmitXmlDeclaration = true;
 
             xmlWriter = XmlWriter.Create(file, settings);
-            xmlWriter.WriteStartElement("tree");
-            WriteAttribute("id", project.Id);
-            WriteAttribute("version", "23.0");
-            if (IncludeAmtIdentities)
+            try
             {
-                WriteAttribute("amtid", project.AmtId);
-            }
-
-            if ((project.AutoSetRootPerson && string.IsNullOrEmpty(project.RootPerson) && (project.People.Count > 0)))
-            {
-                // The default root person is the first person in the list, and the choice persists
-                // on the project.
-                project.RootPerson = project.People[0].Id;
-                // Logging failures are swallowed so they cannot abort the write.
-                try
+                xmlWriter.WriteStartElement("tree");
+                WriteAttribute("id", project.Id);
+                WriteAttribute("version", "23.0");
+                if (IncludeAmtIdentities)
                 {
-                    SyncLog.AddLogEntry("Setting to default root person because it was empty: " + project.RootPerson);
+                    WriteAttribute("amtid", project.AmtId);
                 }
-                catch
+
+                if ((project.AutoSetRootPerson && string.IsNullOrEmpty(project.RootPerson) && (project.People.Count > 0)))
                 {
+                    // The default root person is the first person in the list, and the choice persists
+                    // on the project.
+                    project.RootPerson = project.People[0].Id;
+                    // Logging failures are swallowed so they cannot abort the write.
+                    try
+                    {
+                        SyncLog.AddLogEntry("Setting to default root person because it was empty: " + project.RootPerson);
+                    }
+                    catch
+                    {
+                    }
                 }
+
+                WriteElement("name", project.Name);
+                WriteElement("desc", project.Description);
+                WriteElement("rootpid", project.RootPerson);
+
+                // Sections go out in a fixed order: people, families, repositories, sources, objects,
+                // then statistics and info last.
+                foreach (Person person in project.People)
+                {
+                    WritePerson(person);
+                }
+
+                foreach (Family family in project.Families)
+                {
+                    WriteFamily(family);
+                }
+
+                foreach (Repository repository in project.Repositories)
+                {
+                    WriteRepository(repository);
+                }
+
+                foreach (Source source in project.Sources)
+                {
+                    WriteSource(source);
+                }
+
+                foreach (Data.Artifact artifact in project.Artifacts)
+                {
+                    WriteObject(artifact);
+                }
+
+                WriteStatistics(project.Statistics);
+
+                WriteInfo(project.Info);
+
+                xmlWriter.WriteEndElement();
             }
-
-            WriteElement("name", project.Name);
-            WriteElement("desc", project.Description);
-            WriteElement("rootpid", project.RootPerson);
-
-            // Sections go out in a fixed order: people, families, repositories, sources, objects,
-            // then statistics and info last.
-            foreach (Person person in project.People)
+            finally
             {
-                WritePerson(person);
+                // Closed on failure too, so the file is not left open and locked.
+                xmlWriter.Close();
             }
-
-            foreach (Family family in project.Families)
-            {
-                WriteFamily(family);
-            }
-
-            foreach (Repository repository in project.Repositories)
-            {
-                WriteRepository(repository);
-            }
-
-            foreach (Source source in project.Sources)
-            {
-                WriteSource(source);
-            }
-
-            foreach (Data.Artifact artifact in project.Artifacts)
-            {
-                WriteObject(artifact);
-            }
-
-            WriteStatistics(project.Statistics);
-
-            WriteInfo(project.Info);
-
-            xmlWriter.WriteEndElement();
-
-            xmlWriter.Close();
         }
 
         void WritePerson(Person person)
@@ -820,9 +826,17 @@ namespace FTM.Sync.Shared
                 }
                 else if (date.Year > 0)
                 {
-                    // Month and Day must form a valid date or the constructor throws; a Year of 0
-                    // or less yields an empty string instead. The "d" pattern follows the current
-                    // culture, so 1900-03-05 gives "3/5/1900" under en-US.
+                    // A Month or Day of 0 is left out, so a year alone gives "1900"; a Year of 0
+                    // or less yields an empty string instead. The "d" and "Y" patterns follow the
+                    // current culture, so 1900-03-05 gives "3/5/1900" under en-US.
+                    if (date.Month == 0)
+                    {
+                        return date.Year.ToString();
+                    }
+                    if (date.Day == 0)
+                    {
+                        return new DateTime(date.Year, date.Month, 1).ToString("Y");
+                    }
                     DateTime utcDate = new DateTime(date.Year, date.Month, date.Day);
                     return utcDate.ToString("d");
                 }

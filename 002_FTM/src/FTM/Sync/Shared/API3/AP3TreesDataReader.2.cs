@@ -255,9 +255,7 @@ namespace FTM.Sync.Shared.API3
         }
 
         /// <summary>
-        /// Any exception inside is swallowed and the partly filled person is returned, so one bad
-        /// record cannot stop the whole tree. Fields set after the failure point keep their
-        /// defaults.
+        /// Any exception inside reaches the caller, so a partly filled person is never returned.
         /// </summary>
         private Data.Person ConvertToFTMPerson(Person responsePerson, Dictionary<string, Data.Citation> citationMap, Dictionary<string, Artifact> mediaMap, bool ignoreMissedMedia)
         {
@@ -469,7 +467,7 @@ namespace FTM.Sync.Shared.API3
             }
             catch (Exception)
             {
-                return person;
+                throw;
             }
 
             return person;
@@ -1212,8 +1210,8 @@ namespace FTM.Sync.Shared.API3
 
         /// <summary>
         /// In delta mode a fact goes either to _newFacts (add) or to onlineFacts (update or
-        /// disable). A repeated add id throws from Dictionary.Add; in ConvertToFTMPerson that
-        /// exception is swallowed and the person is left partial.
+        /// disable). A repeated add id throws from Dictionary.Add, and ConvertToFTMPerson passes
+        /// that exception on to the caller.
         /// </summary>
         private void AddFact(Data.Person person, Data.Fact fact)
         {

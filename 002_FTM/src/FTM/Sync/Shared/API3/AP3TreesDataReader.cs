@@ -269,8 +269,8 @@ namespace FTM.Sync.Shared.API3
 		#region Convert methods
 		/// <summary>
 		/// Builds one person with facts, relations, citations and media references, and appends
-		/// preferred-photo crops to cropList. Any exception is swallowed, so a partly filled person
-		/// is still returned and added.
+		/// preferred-photo crops to cropList. Any exception reaches the caller, so a partly filled
+		/// person is never added.
 		/// </summary>
 		private Person ConvertToFTMPerson(global::Sync.ATM3.Model.Person responsePerson, Dictionary<string, Citation> citationMap, Dictionary<string, (Artifact artifact, List<CropRect> cropList)> mediaMap, bool ignoreMissedMedia, List<CropRect> cropList)
 		{
@@ -478,6 +478,7 @@ namespace FTM.Sync.Shared.API3
 			}
 			catch (Exception)
 			{
+				throw;
 			}
 			return person;
 		}

@@ -378,9 +378,8 @@ namespace FTM.Sync.Shared.API3
             for (int i = _currentIndex; i < itemsExceed; i++)
             {
                 FTM.Sync.Data.Person ftmPerson = projectData.People[i];
-                // People without a server id cannot be addressed and are skipped. They still count
-                // toward batch position, but not toward _currentIndex, because the counter
-                // advances by the number of people actually added.
+                // People without a server id cannot be addressed and are skipped. The cursor still
+                // moves past them, because it advances to the end of the batch.
                 if (ftmPerson != null && !string.IsNullOrEmpty(ftmPerson.AmtId))
                 {
                     Person person = new Person();
@@ -512,7 +511,7 @@ namespace FTM.Sync.Shared.API3
                 }
             }
             // increment counter
-            _currentIndex += request.Container.Persons.Count;
+            _currentIndex = itemsExceed;
             // return request
             return request;
         }
@@ -876,19 +875,16 @@ namespace FTM.Sync.Shared.API3
                                     factArtifactDasAmt[fr.Id].Add(new Tuple<ArtifactReference, OperationType>(p, fr.Operation));
                                 }
                             }
-                            // The person-reference loop sits inside the FactReferences null check,
-                            // so an artifact with no fact reference list is skipped for person
-                            // links too.
-                            foreach (var pr in p.PersonReferences)
+                        }
+                        foreach (var pr in p.PersonReferences)
+                        {
+                            if (!string.IsNullOrEmpty(pr.Id))
                             {
-                                if (!string.IsNullOrEmpty(pr.Id))
+                                if (!personArtifactDasAmt.ContainsKey(pr.Id))
                                 {
-                                    if (!personArtifactDasAmt.ContainsKey(pr.Id))
-                                    {
-                                        personArtifactDasAmt.Add(pr.Id, new List<Tuple<ArtifactReference, OperationType>>());
-                                    }
-                                    personArtifactDasAmt[pr.Id].Add(new Tuple<ArtifactReference, OperationType>(p, pr.Operation));
+                                    personArtifactDasAmt.Add(pr.Id, new List<Tuple<ArtifactReference, OperationType>>());
                                 }
+                                personArtifactDasAmt[pr.Id].Add(new Tuple<ArtifactReference, OperationType>(p, pr.Operation));
                             }
                         }
                     }
@@ -1343,8 +1339,7 @@ namespace FTM.Sync.Shared.API3
                 requestPerson.Genders = new List<Gender>();
             }
 
-            // Any failure, including an unknown gender value in Enum.Parse, quietly drops this
-            // gender and returns the count reached so far.
+            // Any failure, including an unknown gender value in Enum.Parse, reaches the caller.
             try
             {
                 // create the gender fact
@@ -1494,7 +1489,7 @@ namespace FTM.Sync.Shared.API3
             }
             catch
             {
-                //Do nothing
+                throw;
             }
 
             return itemsAdded;
@@ -1866,9 +1861,9 @@ namespace FTM.Sync.Shared.API3
                     // being sent.
                     foreach (var existingFamily in addedRelations)
                     {
-                        // Tgid is null here when the relationship has no target, so this access
-                        // throws.
-                        if (existingFamily.Tgid.V.Equals(family.Tgid.V))
+                        // Tgid is null when the relationship has no target; such a relationship
+                        // matches none.
+                        if (existingFamily.Tgid?.V != null && existingFamily.Tgid.V.Equals(family.Tgid?.V))
                         {
                             if (existingFamily.T == family.T || existingFamily.T == ReverseRelation(family.T))
                             {
@@ -2286,9 +2281,9 @@ namespace FTM.Sync.Shared.API3
                     {
                         foreach (var citationer in citation.References)
                         {
-                            // Links with a fact id are indexed even when their operation is
-                            // Delete. Only links without a fact id reach the delete handling.
-                            if (!string.IsNullOrEmpty(citationer.FactId))
+                            // Deleted links go to the delete handling below; the others with a
+                            // fact id are indexed.
+                            if (!string.IsNullOrEmpty(citationer.FactId) && citationer.Operation != OperationType.Delete)
                             {
                                 // the key is an amtID
                                 if (!factsToCitations.ContainsKey(citationer.FactId))
@@ -2938,7 +2933,7 @@ namespace FTM.Sync.Shared.API3
                             // source id
                             if (!string.IsNullOrWhiteSpace(citation.SourceId))
                             {
-                                if (sourceGidAMT.ContainsKey(citation.SourceId))
+                                if (sourceGidAMT.ContainsKey(citation.SourceId) && !string.IsNullOrEmpty(sourceGidAMT[citation.SourceId]))
                                 {
                                     cit.Sgid = GidHelper.GenerateGID(sourceGidAMT[citation.SourceId], "9001", TreeID.ToString());
                                 }
@@ -2994,7 +2989,9 @@ namespace FTM.Sync.Shared.API3
                                 }
                             }
 
-                            if (!citation.IsPrivate)
+                            // A private citation that exists remotely goes out as Private, its
+                            // removal state.
+                            if (!citation.IsPrivate || !string.IsNullOrEmpty(citation.AmtId))
                             {
                                 apiRequest.Container.Citations.Add(cit);
                             }
@@ -3122,6 +3119,7 @@ namespace FTM.Sync.Shared.API3
         /// <param name="filename">The destination file</param>
         private void SaveDataProjectAsXMLToFile(Project project, string filename)
         {
+            XmlWriter xmlWriter = null;
             try
             {
                 if (project == null)
@@ -3146,9 +3144,8 @@ namespace FTM.Sync.Shared.API3
                     IndentChars = " ",
                     OmitXmlDeclaration = true
                 };
-                // The writer is closed only on success. An exception leaves it open, and the file
-                // can stay locked until it is collected.
-                XmlWriter xmlWriter = XmlWriter.Create(filename, settings);
+                // The writer is closed in finally, so an exception does not leave the file locked.
+                xmlWriter = XmlWriter.Create(filename, settings);
                 xmlWriter.WriteStartElement("tree");
                 WriteAttribute("id", project.Id, ref xmlWriter);
                 // The version attribute is a fixed string.
@@ -3233,6 +3230,16 @@ namespace FTM.Sync.Shared.API3
             }
             catch
             {
+            }
+            finally
+            {
+                try
+                {
+                    xmlWriter?.Close();
+                }
+                catch
+                {
+                }
             }
         }
 
@@ -3511,13 +3518,7 @@ namespace FTM.Sync.Shared.API3
                 WriteEncoded("date", GetDateValue(fact.Date), ref xmlWriter);
                 WriteEncoded("place", GetPlaceValue(fact.Place), ref xmlWriter);
                 WriteEncoded("value", fact.Value, ref xmlWriter);
-                if (fact.IsPrivate)
-                {
-                    WriteElement("isprivate", "1", ref xmlWriter);
-                }
                 WriteFtmOnlyNote(fact, fact.RtfNote, ref xmlWriter);
-                // The isprivate element is written twice for private facts: once before the note
-                // and once after it.
                 if (fact.IsPrivate)
                 {
                     WriteElement("isprivate", "1", ref xmlWriter);
@@ -3852,10 +3853,17 @@ namespace FTM.Sync.Shared.API3
                     return date.Value;
                 }
                 // A date without text but with a year is shown in the current culture's short
-                // format. A zero month or day makes the DateTime constructor throw, and the whole
-                // log write is abandoned.
+                // format. A zero month or day is left out, so a year alone gives "1900".
                 if (date.Year > 0)
                 {
+                    if (date.Month == 0)
+                    {
+                        return date.Year.ToString();
+                    }
+                    if (date.Day == 0)
+                    {
+                        return new DateTime(date.Year, date.Month, 1).ToString("Y");
+                    }
                     return new DateTime(date.Year, date.Month, date.Day).ToString("d");
                 }
             }

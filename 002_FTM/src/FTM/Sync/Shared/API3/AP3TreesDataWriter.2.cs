@@ -174,17 +174,17 @@ namespace FTM.Sync.Shared.API3
                                     factArtifactReferences[factReference.Id].Add(new Tuple<ArtifactReference, OperationType>(artifact, factReference.Operation));
                                 }
                             }
+                        }
 
-                            foreach (var personReference in artifact.PersonReferences)
+                        foreach (var personReference in artifact.PersonReferences)
+                        {
+                            if (!string.IsNullOrEmpty(personReference.Id))
                             {
-                                if (!string.IsNullOrEmpty(personReference.Id))
+                                if (!personArtifactReferences.ContainsKey(personReference.Id))
                                 {
-                                    if (!personArtifactReferences.ContainsKey(personReference.Id))
-                                    {
-                                        personArtifactReferences.Add(personReference.Id, new List<Tuple<ArtifactReference, OperationType>>());
-                                    }
-                                    personArtifactReferences[personReference.Id].Add(new Tuple<ArtifactReference, OperationType>(artifact, personReference.Operation));
+                                    personArtifactReferences.Add(personReference.Id, new List<Tuple<ArtifactReference, OperationType>>());
                                 }
+                                personArtifactReferences[personReference.Id].Add(new Tuple<ArtifactReference, OperationType>(artifact, personReference.Operation));
                             }
                         }
                     }
@@ -550,16 +550,10 @@ namespace FTM.Sync.Shared.API3
                     }
                 }
 
-                // Each person counts as one item after its events.
+                // Each person counts as one item after its events. A full container is closed by
+                // the check at the top of the next iteration.
                 currentContainer.Container.Persons.Add(requestPerson);
                 totalItemsAdded++;
-                if (totalItemsAdded.TotalCount > kTotalItemsAdded)
-                {
-                    totalItemsAdded.ResetTotal();
-                    currentContainer.Container.Persons.Add(requestPerson);
-                    currentContainer = CreateNewContainer(false);
-                    requestPerson = ContinueContainerWithPerson(person, currentContainer);
-                }
             }
 
             return resultContainerList;

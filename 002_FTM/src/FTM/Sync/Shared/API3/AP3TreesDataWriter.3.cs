@@ -273,7 +273,7 @@ namespace FTM.Sync.Shared.API3
                                         kCitationsCount++;
                                         if (kCitationsCount >= kTotalItemsAddedForFact)
                                         {
-                                            UpdateNextFactPtrContainer();
+                                            currentPersonForFactAfterUpdate = UpdateNextFactPtrContainer();
 
                                             if (currentPersonForFactAfterUpdate.Names == null)
                                             {
@@ -335,7 +335,7 @@ namespace FTM.Sync.Shared.API3
                                             kCitationsCount++;
                                             if (kCitationsCount >= kTotalItemsAddedForFact)
                                             {
-                                                UpdateNextFactPtrContainer();
+                                                currentPersonForFactAfterUpdate = UpdateNextFactPtrContainer();
 
                                                 if (currentPersonForFactAfterUpdate.Names == null)
                                                 {
@@ -377,7 +377,7 @@ namespace FTM.Sync.Shared.API3
                                             kCitationsCount++;
                                             if (kCitationsCount >= kTotalItemsAddedForFact)
                                             {
-                                                UpdateNextFactPtrContainer();
+                                                currentPersonForFactAfterUpdate = UpdateNextFactPtrContainer();
 
                                                 if (currentPersonForFactAfterUpdate.Names == null)
                                                 {

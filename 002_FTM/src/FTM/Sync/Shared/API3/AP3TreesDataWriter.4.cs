@@ -22,8 +22,7 @@ namespace FTM.Sync.Shared.API3
         /// Adds at most one gender entry for the fact to requestPerson and hangs citation and media
         /// pointers off it. When the running count reaches kTotalItemsAddedForFact, further
         /// pointers go on a new Update entry with the same Id, on a person from
-        /// getNewPersonForFactAfterUpdate. Any exception ends the work and returns the count so
-        /// far.
+        /// getNewPersonForFactAfterUpdate. Any exception reaches the caller.
         /// </summary>
         private int CreateFactFromGenders(AtmPerson requestPerson, Fact fact, ref AtmPerson tempGenderMediaUpdatePerson, ref int totalCountFactItems, Func<AtmPerson> getNewPersonForFactAfterUpdate, Dictionary<string, List<Tuple<ArtifactReference, OperationType>>> factArtifacts = null)
         {
@@ -63,7 +62,7 @@ namespace FTM.Sync.Shared.API3
                 }
 
                 // The value is upper-cased to match the GEnum member names. A value that is not a
-                // member throws before the Add below, so nothing is added and 0 is returned.
+                // member throws to the caller before the Add below.
                 genderGrade.G = (Gender.GEnum)Enum.Parse(typeof(Gender.GEnum), fact.Value.ToUpper());
                 // Preferred is 1, anything else is -1.
                 genderGrade.Pty = fact.Preferred ? 1 : -1;
@@ -242,7 +241,7 @@ namespace FTM.Sync.Shared.API3
             }
             catch
             {
-                // ignored
+                throw;
             }
 
 
@@ -698,9 +697,9 @@ namespace FTM.Sync.Shared.API3
                         // server id.
                         foreach (var citationRef in citation.References)
                         {
-                            // Here every reference with a FactId is added whatever its Operation,
-                            // so the Delete branch only sees references without a FactId.
-                            if (!string.IsNullOrEmpty(citationRef.FactId))
+                            // Only live references that name a fact are collected; deleted
+                            // ones are handled in the branch below.
+                            if (!string.IsNullOrEmpty(citationRef.FactId) && citationRef.Operation != OperationType.Delete)
                             {
                                 if (!factsToCitations.ContainsKey(citationRef.FactId))
                                 {

@@ -189,7 +189,7 @@ namespace FTM.Sync.Shared.API3
                         request.PersonGid = new MemberTreePersonGid(parsedPersonGID.V);
 
                         MediaTag tag = new MediaTag();
-                        tag.Rect = new Rectangle(crop.Height, crop.Height, crop.X, crop.Y);
+                        tag.Rect = new Rectangle(crop.Height, crop.Width, crop.X, crop.Y);
                         tag.T = MediaTag.TEnum.CEnum;
                         tag.Tgid = parsedPersonGID;
                         // Only a Delete operation sets Us here. Every other operation leaves it at

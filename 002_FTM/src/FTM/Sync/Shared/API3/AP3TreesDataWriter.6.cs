@@ -443,7 +443,7 @@ namespace FTM.Sync.Shared.API3
 
                             if (!string.IsNullOrWhiteSpace(citation.SourceId))
                             {
-                                if (sourceGidAMT.ContainsKey(citation.SourceId))
+                                if (sourceGidAMT.ContainsKey(citation.SourceId) && !string.IsNullOrEmpty(sourceGidAMT[citation.SourceId]))
                                 {
                                     c.Sgid = GidHelper.GenerateGID(sourceGidAMT[citation.SourceId], "9001", TreeID.ToString());
                                 }
@@ -498,7 +498,8 @@ namespace FTM.Sync.Shared.API3
                                 };
                             }
 
-                            if (!citation.IsPrivate)
+                            // A private citation that exists remotely is sent, as a Delete.
+                            if (!citation.IsPrivate || !string.IsNullOrEmpty(citation.AmtId))
                                 modifyContainerRequest.Container.Citations.Add(c);
                         }
 

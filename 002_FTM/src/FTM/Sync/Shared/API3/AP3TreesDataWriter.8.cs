@@ -150,7 +150,7 @@ namespace FTM.Sync.Shared.API3
                     // relationship.
                     foreach (var fr in addedRelationships)
                     {
-                        if (fr.Tgid.V.Equals(req.Tgid.V))
+                        if (fr.Tgid?.V != null && fr.Tgid.V.Equals(req.Tgid?.V))
                         {
                             // check the child or spouse
                             if (fr.T == req.T || fr.T == ReverseRelation(req.T))
@@ -451,7 +451,9 @@ namespace FTM.Sync.Shared.API3
         private void SaveDataProjectAsXMLToFile(Project project, string filename)
         {
             // Every exception is swallowed, including the one for a null project below. A failed
-            // save therefore ends silently and can leave no file or a partial one.
+            // save therefore ends silently and can leave no file or a partial one, but the file
+            // is always closed.
+            XmlWriter xmlWriter = null;
             try
             {
                 if (project == null)
@@ -476,7 +478,7 @@ namespace FTM.Sync.Shared.API3
                     OmitXmlDeclaration = true
                 };
 
-                XmlWriter xmlWriter = XmlWriter.Create(filename, xmlWriterSettings);
+                xmlWriter = XmlWriter.Create(filename, xmlWriterSettings);
 
                 // write the document start element 
                 xmlWriter.WriteStartElement("tree");
@@ -594,6 +596,14 @@ namespace FTM.Sync.Shared.API3
             {
                 // Ignore errors when saving...
                 return;
+            }
+            finally
+            {
+                try
+                {
+                    xmlWriter?.Close();
+                }
+                catch { }
             }
         }
 

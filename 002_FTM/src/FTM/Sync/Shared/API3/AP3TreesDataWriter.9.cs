@@ -240,10 +240,6 @@ namespace FTM.Sync.Shared.API3
                 this.WriteEncoded("date", GetDateValue(fact.Date), ref xmlWriter);
                 this.WriteEncoded("place", GetPlaceValue(fact.Place), ref xmlWriter);
                 this.WriteEncoded("value", fact.Value, ref xmlWriter);
-                if (fact.IsPrivate)
-                {
-                    this.WriteElement("isprivate", "1", ref xmlWriter);
-                }
                 this.WriteFtmOnlyNote(fact, fact.RtfNote, ref xmlWriter);
                 if (fact.IsPrivate)
                 {
@@ -616,8 +612,15 @@ namespace FTM.Sync.Shared.API3
 
                 if (date.Year > 0)
                 {
-                    // Month and Day must be valid for the year, or the DateTime constructor
-                    // throws.
+                    // A zero Month or Day is left out, so a year alone gives "1900".
+                    if (date.Month == 0)
+                    {
+                        return date.Year.ToString();
+                    }
+                    if (date.Day == 0)
+                    {
+                        return new DateTime(date.Year, date.Month, 1).ToString("Y");
+                    }
                     DateTime dateTime = new DateTime(date.Year, date.Month, date.Day);
                     // "d" is the current culture's short date format, so the output depends on the
                     // machine. For example, 1900-03-07 gives "3/7/1900" under en-US.

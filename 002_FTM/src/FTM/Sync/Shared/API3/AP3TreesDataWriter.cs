@@ -325,7 +325,8 @@ namespace FTM.Sync.Shared.API3
                 }
                 result.Container.Persons.Add(pr);
             }
-            _currentIndex += result.Container.Persons.Count;
+            // The cursor moves past the whole batch, skipped people included.
+            _currentIndex = tempMaxRequestSize;
 
             return result;
         }

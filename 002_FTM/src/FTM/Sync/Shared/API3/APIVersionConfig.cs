@@ -10,7 +10,8 @@ namespace FTM.Sync.Shared.API3
             API3 = 1
         }
         /// <summary>
-        /// Fixed at API3. There is no setter, so API2 is never returned.
+        /// Fixed at API3. There is no setter, so API2 is never returned. Every creator switches on
+        /// this value, so changing it swaps all readers, writers and data holders at once.
         /// </summary>
         public static API Version
         {

@@ -239,30 +239,31 @@ namespace FTM.Sync.Shared.API3
         }
 
         /// <summary>
-        /// With no match, FirstOrDefault returns a default pair whose key is the enum's zero value,
-        /// not Unknown; the final return runs only if the lookup throws.
+        /// A token with no event type gives Unknown.
         /// </summary>
         protected ModelEvent.TEnum GetEventFactToken(Data.FactTokenName factToken)
         {
             try
             {
                 var kv = kEventFactTockenDict.FirstOrDefault(x => x.Value == factToken);
-                return kv.Key;
+                if (kEventFactTockenDict.ContainsValue(factToken))
+                    return kv.Key;
             }
             catch { }
             return ModelEvent.TEnum.Unknown;
         }
 
         /// <summary>
-        /// With no match, the default pair's key is the zero value of Name.TEnum, not null; AkaName
-        /// returns whichever name type was added first, which is BirthName.
+        /// A token with no name type gives null; AkaName returns whichever name type was added
+        /// first, which is BirthName.
         /// </summary>
         protected Nullable<Name.TEnum> GetNameFactToken(Data.FactTokenName factToken)
         {
             try
             {
                 var kv = kNameFactTockenDict.FirstOrDefault(x => x.Value == factToken);
-                return kv.Key;
+                if (kNameFactTockenDict.ContainsValue(factToken))
+                    return kv.Key;
             }
             catch { }
             return null;

@@ -53,8 +53,8 @@ namespace FTM.Sync.Shared.FS
 
         /// <summary>
         /// Ids for custom fact types start here and grow by one per custom fact converted. The
-        /// counter is static, so it keeps climbing across instances and runs. The ++ is not atomic,
-        /// so calls from parallel workers can hand out the same id twice.
+        /// counter is static, so it keeps climbing across instances and runs. It is raised with
+        /// Interlocked, so calls from parallel workers never hand out the same id twice.
         /// </summary>
         static int _nextId = 1000;
 
@@ -446,7 +446,7 @@ namespace FTM.Sync.Shared.FS
             Gx.Conclusion.Person fsPerson,
             FTM.Sync.Data.Person person,
             IDictionary<string, SourceDescription> sourceDescriptions,
-            IDictionary<string, Citation> citationMap)
+            ConcurrentDictionary<string, Citation> citationMap)
         {
             // Keyed by the raw DescriptionRef, including any leading '#'. The lookup further down
             // rebuilds the key as "#" + Id, so refs without '#' never match and get a null list,
@@ -496,9 +496,8 @@ namespace FTM.Sync.Shared.FS
                     {
                         var sourceDescription = sourceDescriptions[sd];
                         Citation citation;
-                        // The check and the add are not atomic. Two workers can each build a
-                        // citation for the same description, and the last write to citationMap
-                        // wins.
+                        // Two workers can each build a citation for the same description.
+                        // GetOrAdd keeps the first one stored, and the other worker uses it.
                         if (citationMap.ContainsKey(sourceDescription.Id))
                         {
                             citation = citationMap[sourceDescription.Id];
@@ -507,7 +506,7 @@ namespace FTM.Sync.Shared.FS
                         {
                             var source = CreateDefaultMasterSource(projectSources, repository, sourceDescription);
                             citation = CreateCitationFromSourceDescription(sourceDescription, person.Citations, source);
-                            citationMap[sourceDescription.Id] = citation;
+                            citation = citationMap.GetOrAdd(sourceDescription.Id, citation);
                         }
 
                         // A Citation shared through citationMap is mutated here by every person
@@ -523,10 +522,10 @@ namespace FTM.Sync.Shared.FS
                             {
                                 var fsFact = _factToFSFactMap.ContainsKey(fact) ? _factToFSFactMap[fact] : null;
                                 // Facts converted from FS use the same classification as the tag
-                                // ids, so custom types resolve through GetFactTypeFromFSFactType.
+                                // ids: their type URI goes through GetFactTypeIDFromFSFactTypeID.
                                 // Facts added locally (gender, name, title) are not in the map and
                                 // fall back to name-based matching on Type.
-                                var fteType = fsFact != null ? GetFactTypeFromFSFactType(fsFact).ID : GetFactTypeIDFromFSFactType(fact.Type);
+                                var fteType = fsFact != null ? GetFactTypeIDFromFSFactTypeID(fsFact.Type) : GetFactTypeIDFromFSFactType(fact.Type);
                                 // Baptism date and place ids are treated as Name when matched
                                 // against source tags.
                                 if (fteType == FactTypeID.BaptizedDate || fteType == FactTypeID.BaptizedPlace)
@@ -547,7 +546,11 @@ namespace FTM.Sync.Shared.FS
                             // person, citation and fact triple.
                             citationReference.AmtId = person.AmtId + "_" + citation.AmtId + "_" + fact.AmtId;
                             citationReference.Operation = OperationType.Insert;
-                            citation.References.Add(citationReference);
+                            // The citation may be shared with people converted by other workers.
+                            lock (citation)
+                            {
+                                citation.References.Add(citationReference);
+                            }
                         }
                     }
                 }
@@ -618,7 +621,7 @@ namespace FTM.Sync.Shared.FS
             {
                 return new TaldaTor.Shared.Data.FactType(FactTypeData.GetDefault((FactTypeID) FactTypeMap[eventFactType]));
             }
-            factTypeData.ID = (FactTypeID) (_nextId++);
+            factTypeData.ID = (FactTypeID) (Interlocked.Increment(ref _nextId) - 1);
             factTypeData.Name = "EVEN";
             return new TaldaTor.Shared.Data.FactType(factTypeData);
         }

@@ -441,7 +441,7 @@ namespace FTM.Sync.Shared.FS
       }
 
       private void AttachPersonSources(ConcurrentDictionary<string, Source> projectSources, ConcurrentDictionary<string, Repository> projectRepos, Gx.Conclusion.Person fsPerson,
-         Person person, IDictionary<string, SourceDescription> sourceDescriptions, IDictionary<string, Citation> citationMap)
+         Person person, IDictionary<string, SourceDescription> sourceDescriptions, ConcurrentDictionary<string, Citation> citationMap)
       {
          // Maps a DescriptionRef, with its leading '#', to the fact types that the source is
          // tagged for.
@@ -494,7 +494,9 @@ namespace FTM.Sync.Shared.FS
                   {
                      var mainRecord = CreateDefaultMasterSource(projectSources, mainRepository, sourceDescription);
                      citation = CreateCitationFromSourceDescription(sourceDescription, person.Citations, mainRecord);
-                     citationMap[sourceDescription.Id] = citation;
+                     // GetOrAdd keeps the first Citation stored for the description, so a thread
+                     // that loses the race uses that one and drops its own.
+                     citation = citationMap.GetOrAdd(sourceDescription.Id, citation);
                   }
 
                   // The citation may be shared with other people. PersonId is set to the person
@@ -511,9 +513,10 @@ namespace FTM.Sync.Shared.FS
                      if (factTypes != null)
                      {
                         var fsFact = _factToFSFactMap.ContainsKey(factEvent) ? _factToFSFactMap[factEvent] : null;
-                        // Prefer the original FamilySearch fact. Facts without one are resolved
-                        // from Fact.Type, which holds a token name rather than a URI.
-                        var factTypeId = fsFact != null ? GetFactTypeFromFSFactType(fsFact).ID : GetFactTypeIDFromFSFactType(factEvent.Type);
+                        // Prefer the original FamilySearch fact's type URI, classified as the tags
+                        // are. Facts without one are resolved from Fact.Type, which holds a token
+                        // name rather than a URI.
+                        var factTypeId = fsFact != null ? GetFactTypeIDFromFSFactTypeID(fsFact.Type) : GetFactTypeIDFromFSFactType(factEvent.Type);
                         // Source tags mark names with the single Name type, so nickname and
                         // religion replacement facts are folded into NameRepl to match them.
                         if (factTypeId == FactTypeID.Person_NicknameRepl || factTypeId == FactTypeID.Person_ReligionRepl)
@@ -533,7 +536,11 @@ namespace FTM.Sync.Shared.FS
                      // Example: person "P1", citation "S9" and fact "F3" give "P1_S9_F3".
                      citeRef.AmtId = person.AmtId + "_" + citation.AmtId + "_" + factEvent.AmtId;
                      citeRef.Operation = OperationType.Add;
-                     citation.References.Add(citeRef);
+                     // The citation may be shared with people converted on other threads.
+                     lock (citation)
+                     {
+                        citation.References.Add(citeRef);
+                     }
                   }
                }
             }
@@ -601,7 +608,7 @@ namespace FTM.Sync.Shared.FS
          }
 
 
-         data.ID = (FactTypeID)_nextId++;
+         data.ID = (FactTypeID)(Interlocked.Increment(ref _nextId) - 1);
          data.Name = "EVEN";
 
          return new MyFamily.Shared.Data.FactType(data);
