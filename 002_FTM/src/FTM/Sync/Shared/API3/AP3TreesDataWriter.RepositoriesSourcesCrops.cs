@@ -12,7 +12,7 @@ using static Sync.ATM3.Model.Person;
 
 namespace FTM.Sync.Shared.API3
 {
-    public class AP3TreesDataWriter : BaseAP3TreesData, ITreesDataWriter
+    public partial class AP3TreesDataWriter : BaseAP3TreesData, ITreesDataWriter
     {
         public const int NumberItemsCount = 50;
 

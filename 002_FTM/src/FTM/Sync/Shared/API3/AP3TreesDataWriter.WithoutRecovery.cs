@@ -22,7 +22,7 @@ namespace FTM.Sync.Shared.API3
     /// Lazy implementation for Write Data into JSON file for API3 calls
     /// Is planned to be refactorized later
     /// </summary>
-    public class AP3TreesDataWriter : BaseAP3TreesData, ITreesDataWriter
+    public partial class AP3TreesDataWriter : BaseAP3TreesData, ITreesDataWriter
     {
         // data source
         private Project _project;
