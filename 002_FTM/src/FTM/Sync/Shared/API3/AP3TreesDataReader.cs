@@ -26,7 +26,7 @@ namespace FTM.Sync.Shared.API3
 	/// marked new if created after it, updated if modified after it, and otherwise unchanged and
 	/// self-closing. The collections below gather ids seen in that read.
 	/// </summary>
-	public class AP3TreesDataReader : BaseAP3TreesData, ITreesDataReader
+	public partial class AP3TreesDataReader : BaseAP3TreesData, ITreesDataReader
 	{
 		#region Private ReadOnly Data
 		private readonly HashSet<string> onlineFacts = new HashSet<string>();

@@ -19,7 +19,7 @@ namespace FTM.Sync.Shared.API3
     /// classed as add (created after it), update (modified after it) or disable (neither). Disabled
     /// items are marked self-closing.
     /// </summary>
-    public class AP3TreesDataReader : BaseAP3TreesData, ITreesDataReader
+    public partial class AP3TreesDataReader : BaseAP3TreesData, ITreesDataReader
     {
         /// <summary>
         /// Written into Project.AmtId as its decimal string.
