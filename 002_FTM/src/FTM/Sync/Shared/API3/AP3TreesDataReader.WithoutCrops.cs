@@ -1019,9 +1019,8 @@ namespace FTM.Sync.Shared.API3
                     fact.Operation = OperationType.add;
 
                     fact.Token = GetEventFactToken(modelEvent.T);
-                    HashSet<FactTokenName> hsToken = preferredToken;
-                    var isPreferred = !hsToken.Contains(fact.Token);
-                    if (isPreferred) hsToken.Add(fact.Token);
+                    var isPreferred = !preferredToken.Contains(fact.Token);
+                    if (isPreferred) preferredToken.Add(fact.Token);
                     fact.Preferred = isPreferred;
 
                     // A non-blank event title replaces the token name as the type, and it is not
@@ -1184,8 +1183,7 @@ namespace FTM.Sync.Shared.API3
                     relationship.Nature = GetNature(item.Mod);
                     relationship.Role = GetRole(item.T);
 
-                    HashSet<Role> hsRole = preferredRole;
-                    var isPreferred = !hsRole.Contains(relationship.Role);
+                    var isPreferred = !preferredRole.Contains(relationship.Role);
                     relationship.Preferred = isPreferred;
 
                     if (item.Tgid != null)
@@ -1202,7 +1200,7 @@ namespace FTM.Sync.Shared.API3
 
                     if (isPreferred)
                     {
-                        hsRole.Add(relationship.Role);
+                        preferredRole.Add(relationship.Role);
                     }
                 }
             }
