@@ -141,8 +141,7 @@ namespace FTM.Sync.Shared.API3
 					// A person whose first name has a given part equal to
 					// UploadingPersonFakePrefix is left out entirely, with its facts, relations
 					// and crops.
-					var fakep = p?.Names?.FirstOrDefault()?.G?.Equals(GlobalStrings.UploadingPersonFakePrefix) == true;
-					if (fakep == true)
+					if (p?.Names?.FirstOrDefault()?.G?.Equals(GlobalStrings.UploadingPersonFakePrefix) == true)
 					{
 						continue;
 					}
@@ -371,13 +370,13 @@ namespace FTM.Sync.Shared.API3
 					foreach (var ev in responsePerson.Ep)
 					{
 						Gid gid;
-						Gid practicalGid = null;
+						Gid recordGid = null;
 						// When Cgid is set it names the citation and Gid names the record it
 						// points at. Otherwise Gid is the citation.
 						if (ev.Cgid != null)
 						{
 							gid = ev.Cgid;
-							practicalGid = ev.Gid;
+							recordGid = ev.Gid;
 						}
 						else
 						{
@@ -405,16 +404,16 @@ namespace FTM.Sync.Shared.API3
 								}
 								citationMap.Add(cid, citation);
 							}
-							if (practicalGid != null)
+							if (recordGid != null)
 							{
 								// Only official-record pointers copy the record's group,
 								// identifier and collection. The citation is shared, so this
 								// affects every person citing it.
 								if (ev.T == global::Sync.ATM3.Model.EvidencePointer.TEnum.official_record)
 								{
-									citation.TreeId = _stringPool.GetObject(GidHelper.GetGroup(practicalGid));
-									citation.RecordId = _stringPool.GetObject(GidHelper.GetIdentifier(practicalGid));
-									citation.DatabaseId = _stringPool.GetObject(GidHelper.GetCollection(practicalGid));
+									citation.TreeId = _stringPool.GetObject(GidHelper.GetGroup(recordGid));
+									citation.RecordId = _stringPool.GetObject(GidHelper.GetIdentifier(recordGid));
+									citation.DatabaseId = _stringPool.GetObject(GidHelper.GetCollection(recordGid));
 								}
 							}
 							// Each citation is attached to a person once. If the person already
