@@ -66,24 +66,21 @@ namespace LANNERIX.Client.Common
 
         public string GetSignedString(string data)
         {
-            var bytes = GetSignedBytes(data);
             // Signature bytes are arbitrary, so each byte becomes one Latin-1 character and the
             // string turns back into the same bytes.
-            return Encoding.GetEncoding("iso-8859-1").GetString(bytes);
+            return Encoding.GetEncoding("iso-8859-1").GetString(GetSignedBytes(data));
         }
 
         public string GetSignedStringBase64(string data)
         {
-            var bytes = GetSignedBytes(data);
-            return Convert.ToBase64String(bytes);
+            return Convert.ToBase64String(GetSignedBytes(data));
         }
 
         public string GetSignature64(params string[] lValues)
         {
             // Values are joined with commas and nothing is escaped, so ("a,b") and ("a","b") give
             // the same signature.
-            var result = String.Join(",", lValues);
-            return GetSignedStringBase64(result);
+            return GetSignedStringBase64(String.Join(",", lValues));
         }
     }
     }

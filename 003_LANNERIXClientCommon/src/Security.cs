@@ -77,15 +77,13 @@ namespace LANNERIX.Client.Common
             {
                 get
                 {
-                    var cpk = Certificate.ClientPrivateKey;
                     // The signed text is the token and the index joined by a comma, e.g. token
                     // "abc" with index 7 signs "abc,7".
-                    var sig = cpk.GetSignature64(CertificateToken, NextTokenUseIndex.ToString());
                     return new TokenUse
                     {
                         CertificateToken = CertificateToken,
                         TokenUseIndex = NextTokenUseIndex,
-                        Signature64 = sig
+                        Signature64 = Certificate.ClientPrivateKey.GetSignature64(CertificateToken, NextTokenUseIndex.ToString())
                     };
                 }
             }

@@ -42,10 +42,9 @@ namespace LANNERIX.Client.Common
 
         public bool Verify(string data, string signature64)
         {
-            var signature = Convert.FromBase64String(signature64);
             // The data is hashed as ASCII, so characters outside ASCII become '?' before
             // verification.
-            return RSACryptoServiceProvider.VerifyData(Encoding.ASCII.GetBytes(data), _SHA1Provider, signature);
+            return RSACryptoServiceProvider.VerifyData(Encoding.ASCII.GetBytes(data), _SHA1Provider, Convert.FromBase64String(signature64));
         }
 
         /// <summary>
