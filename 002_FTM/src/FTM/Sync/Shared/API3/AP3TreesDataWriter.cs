@@ -209,12 +209,12 @@ namespace FTM.Sync.Shared.API3
             result.Container.Persons = new List<global::Sync.ATM3.Model.Person>();
             for (int currentPeopleIndex = _currentIndex; currentPeopleIndex < tempMaxRequestSize; currentPeopleIndex++)
             {
-                var project = projectData.People[currentPeopleIndex];
-                if (project == null || string.IsNullOrEmpty(project.AmtId)) { continue; }
+                var ftmPerson = projectData.People[currentPeopleIndex];
+                if (ftmPerson == null || string.IsNullOrEmpty(ftmPerson.AmtId)) { continue; }
                 global::Sync.ATM3.Model.Person pr = new global::Sync.ATM3.Model.Person()
                 {
                     Us = EntityBase.UsEnum.U,
-                    Gid = GidHelper.GenerateGID(project.AmtId, "1030", TreeID.ToString())
+                    Gid = GidHelper.GenerateGID(ftmPerson.AmtId, "1030", TreeID.ToString())
                 };
 
                 //build map 
@@ -224,7 +224,7 @@ namespace FTM.Sync.Shared.API3
                     tempDatafromPersonArifactsFactEvent = new Dictionary<string, List<MediaPointer>>(),
                     tempDatafromPersonArifactsFactGender = new Dictionary<string, List<MediaPointer>>();
 
-                foreach (var artifact in project.Artifacts)
+                foreach (var artifact in ftmPerson.Artifacts)
                 {
                     if (!string.IsNullOrEmpty(artifact.Id))
                     {
@@ -270,7 +270,7 @@ namespace FTM.Sync.Shared.API3
                         {
                             // Each key pairs a citation with the person that owns it. Item2 later
                             // becomes the citation's Pgid.
-                            var keyTuple = Tuple.Create<string, string>(citation.AmtId, project.AmtId);
+                            var keyTuple = Tuple.Create<string, string>(citation.AmtId, ftmPerson.AmtId);
                             if (!guidCitationsMedias.ContainsKey(keyTuple)) guidCitationsMedias.Add(keyTuple, new List<MediaPointer>());
                             guidCitationsMedias[keyTuple].Add(tempMediaPointer);
 
@@ -280,19 +280,19 @@ namespace FTM.Sync.Shared.API3
                 // If ImageId is set, guidMediaDict must not be null. The profile image reuses the
                 // artifact's pointer, with status A, when the artifact is linked to this person.
                 // Otherwise a new pointer with status U uses the AmtId from the media batch.
-                if (!string.IsNullOrEmpty(project.ImageId)&& guidMediaDict.ContainsKey(project.ImageId))
+                if (!string.IsNullOrEmpty(ftmPerson.ImageId)&& guidMediaDict.ContainsKey(ftmPerson.ImageId))
                 { 
-                    if (!tempDatafromPersonArifacts.ContainsKey(project.ImageId))
+                    if (!tempDatafromPersonArifacts.ContainsKey(ftmPerson.ImageId))
                     {
                         pr.Ppmp = new MediaPointer()
                         {
                             Us = MediaPointer.UsEnum.U,
-                            Id = guidMediaDict[project.ImageId]
+                            Id = guidMediaDict[ftmPerson.ImageId]
                         };
                     }
                     else
                     {
-                        pr.Ppmp = tempDatafromPersonArifacts[project.ImageId];
+                        pr.Ppmp = tempDatafromPersonArifacts[ftmPerson.ImageId];
                     }
                 } 
 
