@@ -28,8 +28,8 @@ namespace FTM.Sync.Shared.API3
             {
                 TreeID = treeID;
             }
-            var newRecoveryparent = new API3AddPersonsRequest();
-            newRecoveryparent.Persons = new List<global::Sync.ATM3.Model.Person>();
+            var addPersonsRequest = new API3AddPersonsRequest();
+            addPersonsRequest.Persons = new List<global::Sync.ATM3.Model.Person>();
 
             foreach (var item in people)
             {
@@ -45,10 +45,10 @@ namespace FTM.Sync.Shared.API3
                 newDummyName.Us = global::Sync.ATM3.Model.EntityBase.UsEnum.Create;
 
                 addPersonModel.Names.Add(newDummyName);
-                newRecoveryparent.Persons.Add(addPersonModel);
+                addPersonsRequest.Persons.Add(addPersonModel);
             }
 
-            return newRecoveryparent;
+            return addPersonsRequest;
         }
 
         public Dictionary<string, List<Tuple<string, string, int>>> FactToCitations { get; set; }
@@ -314,8 +314,7 @@ namespace FTM.Sync.Shared.API3
                             if (artifactOperation.Item1 != null && !string.IsNullOrEmpty(artifactOperation.Item1.AmtId))
                             {
                                 string amtID = artifactOperation.Item1.AmtId;
-                                var newGuid = Guid.Empty;
-                                if (amtID != newGuid.ToString())
+                                if (amtID != Guid.Empty.ToString())
                                 {
                                     // Each media pointer counts as one item. The split happens
                                     // before the pointer is added, so it lands on the continuation
