@@ -55,7 +55,7 @@ namespace FTM.Sync.Shared
         }
     }
 
-    public class ErrorReportingHelper
+    public partial class ErrorReportingHelper
     {
         /// <summary>
         /// Returns an empty list when the project database holds no projects.

@@ -7,7 +7,7 @@ namespace FTM.Sync.Shared;
 /// Reads a mapping-result file into a Project in one forward pass. Each Read method starts with the
 /// reader on its element's start tag.
 /// </summary>
-public class MappingDataReader : TreesData
+public partial class MappingDataReader : TreesData
 {
     #region Protected Fields
 

@@ -7,7 +7,7 @@ using System.Text;
 
 namespace FTM.Sync.Shared
 {
-    public class MimeUtil
+    public partial class MimeUtil
     {
         private readonly Dictionary<string, string> mimeTypeLookup =
             new Dictionary<string, string>();

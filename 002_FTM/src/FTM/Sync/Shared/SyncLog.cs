@@ -423,7 +423,7 @@ namespace FTM.Sync.Shared
         }
     }
 
-    public class SyncLog
+    public partial class SyncLog
     {
         protected static DateTime _lastSyncStart = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         protected static Guid _lastFtmId = Guid.Empty;

@@ -26,7 +26,7 @@ namespace FTM.Sync.Shared.FS
    /// <summary>
    ///   Reads a Family Tree document from downloaded FamilySearch tree data
    /// </summary>
-   public class FSTreesDataReader : ITreesDataReader
+   public partial class FSTreesDataReader : ITreesDataReader
    {
       /// <summary>
       /// Built lazily by FactTypeMap. A FactType that is missing here is handled as a custom fact

@@ -11,7 +11,7 @@ namespace FTM.Sync.Shared
     /// Static front for one SyncLogger at a time. Every Create call closes the previous logger and
     /// opens a new one.
     /// </summary>
-    public class SyncLog
+    public partial class SyncLog
     {
         protected static DateTime _lastSyncStart = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         protected static long _lastTreeId = 0;

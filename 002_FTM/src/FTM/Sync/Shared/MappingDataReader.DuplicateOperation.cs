@@ -10,7 +10,7 @@ namespace FTM.Sync.Shared
 	/// Reads the mapping XML returned by the service into a Project, using a single forward-only
 	/// reader shared by all Read methods.
 	/// </summary>
-	public class MappingDataReader : TreesData
+	public partial class MappingDataReader : TreesData
 	{
 		protected XmlReader xmlReader;
 

@@ -9,7 +9,7 @@ using FTM.Shared;
 
 namespace FTM.Sync.Shared
 {
-    public class ErrorReportingHelper
+    public partial class ErrorReportingHelper
     {
         /// <summary>
         /// Returns an empty list, never null, when there are no sync projects.

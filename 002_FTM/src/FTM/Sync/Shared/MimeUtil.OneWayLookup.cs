@@ -8,7 +8,7 @@ namespace FTM.Sync.Shared
     /// <summary>
     /// Extension-to-MIME map, shared through a lazily created, thread-safe singleton.
     /// </summary>
-    public class MimeUtil
+    public partial class MimeUtil
     {
         #region .  Singleton  
 

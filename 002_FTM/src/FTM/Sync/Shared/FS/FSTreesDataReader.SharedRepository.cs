@@ -30,7 +30,7 @@ namespace FTM.Sync.Shared.FS
     /// fields (_stringPool, _getPersonNameByFsId, _factToFSFactMap), so two ReadProject calls must
     /// not overlap on the same instance.
     /// </summary>
-    public class FSTreesDataReader : ITreesDataReader
+    public partial class FSTreesDataReader : ITreesDataReader
     {
         /// <summary>
         /// Every person's citations hang off a single shared repository stored under this id,
