@@ -40,7 +40,7 @@ namespace FTM.Sync.Shared.API3
                 // Existing entries are addressed by server AmtId; an Add uses the local ClientId
                 // instead.
                 genderGrade.Id = fact.AmtId;
-                bool wantView = true;
+                bool addToGenders = true;
                 if (fact.Operation == OperationType.Add)
                 {
                     // set identifier
@@ -49,14 +49,14 @@ namespace FTM.Sync.Shared.API3
                     // left out.
                     if (fact.IsPrivate)
                     {
-                        wantView = false;
+                        addToGenders = false;
                     }
                 }
 
                 // A private fact that is not an Add already exists on the server, so it is sent as
-                // a Delete and gets no pointers. A private Add never reaches here with wantView
+                // a Delete and gets no pointers. A private Add never reaches here with addToGenders
                 // true.
-                if (fact.IsPrivate && wantView)
+                if (fact.IsPrivate && addToGenders)
                 {
                     genderGrade.Us = EntityBase.UsEnum.Delete;
                 }
@@ -66,7 +66,7 @@ namespace FTM.Sync.Shared.API3
                 genderGrade.G = (Gender.GEnum)Enum.Parse(typeof(Gender.GEnum), fact.Value.ToUpper());
                 // Preferred is 1, anything else is -1.
                 genderGrade.Pty = fact.Preferred ? 1 : -1;
-                if (wantView)
+                if (addToGenders)
                 {
                     returnedFactItems += 1;
                     requestPerson.Genders.Add(genderGrade);
@@ -77,7 +77,7 @@ namespace FTM.Sync.Shared.API3
                 // Each tuple is read as the citation AmtId, the record value and the type, the
                 // layout the citation mapping methods below put into factsToCitations.
                 List<Tuple<string, string, int>> citationsId = GetCitationsAMTIdForFactID(fact.Id);
-                if (citationsId != null && wantView)
+                if (citationsId != null && addToGenders)
                 {
                     // An entry sent as Delete carries no pointers.
                     if (genderGrade.Us != EntityBase.UsEnum.Delete)
@@ -140,7 +140,7 @@ namespace FTM.Sync.Shared.API3
 
                 // Only an Update can have removed citations. They are looked up by the server
                 // AmtId because the fact already exists there.
-                if (fact.Operation == OperationType.Update && wantView)
+                if (fact.Operation == OperationType.Update && addToGenders)
                 {
                     if (genderGrade.Us != EntityBase.UsEnum.Delete)
                     {
@@ -178,8 +178,7 @@ namespace FTM.Sync.Shared.API3
                                 // A removal pointer names only the citation, as Glocal, never the
                                 // record.
                                 innerEvidenceArtifactCitation.Us = EntityBase.UsEnum.Delete;
-                                EvidencePointer innerEvidenceArtifact = innerEvidenceArtifactCitation;
-                                targetGenderGrade.Ep.Add(innerEvidenceArtifact);
+                                targetGenderGrade.Ep.Add(innerEvidenceArtifactCitation);
                             }
                         }
                     }
@@ -292,20 +291,20 @@ namespace FTM.Sync.Shared.API3
                 throw new ArgumentNullException();
             }
             project.AmtId = TreeID.ToString();
-            foreach (Person requestPerson in project.People)
+            foreach (Person person in project.People)
             {
-                if (requestPerson != null)
+                if (person != null)
                 {
                     // An AmtId that is already set is kept.
-                    if (requestPerson.AmtId == null)
+                    if (person.AmtId == null)
                     {
-                        Gid mappedMgid = GetMappedAGid(requestPerson.Id);
+                        Gid mappedMgid = GetMappedAGid(person.Id);
                         if (mappedMgid != null)
                         {
-                            requestPerson.AmtId = GidHelper.GetIdentifier(mappedMgid);
+                            person.AmtId = GidHelper.GetIdentifier(mappedMgid);
                         }
                     }
-                    foreach (Fact fact in requestPerson.Facts)
+                    foreach (Fact fact in person.Facts)
                     {
                         if (fact != null)
                         {
@@ -329,12 +328,12 @@ namespace FTM.Sync.Shared.API3
                                 fact.RtfNote.SkipMapping = true;
                         }
                     }
-                    if (requestPerson.Citations != null)
+                    if (person.Citations != null)
                     {
-                        foreach (var citation in requestPerson.Citations)
+                        foreach (var citation in person.Citations)
                         {
                             // A reference id needs both the person and the citation server ids.
-                            if (!string.IsNullOrEmpty(citation?.AmtId) && !string.IsNullOrEmpty(requestPerson.AmtId) && citation.References!=null)
+                            if (!string.IsNullOrEmpty(citation?.AmtId) && !string.IsNullOrEmpty(person.AmtId) && citation.References!=null)
                             {
                                 foreach (var citRef in citation.References)
                                 {
@@ -346,7 +345,7 @@ namespace FTM.Sync.Shared.API3
                                         if (string.IsNullOrWhiteSpace(factAMTId))
                                         {
                                             // try to get factId from local DB
-                                            factAMTId = requestPerson.Facts.Where(x => x.Id == citRef.FactId).FirstOrDefault()?.AmtId;
+                                            factAMTId = person.Facts.Where(x => x.Id == citRef.FactId).FirstOrDefault()?.AmtId;
                                         }
                                         // Example: person "P1", citation "C7" and fact "F3" give
                                         // "P1_C7_F3". Without a fact id, the reference keeps its
@@ -355,7 +354,7 @@ namespace FTM.Sync.Shared.API3
                                         {
                                             // set the id string
                                             //(based on reference) > person.PersonID_citation.CitationID_fact.AttributeValueID
-                                            citRef.AmtId = string.Format("{0}_{1}_{2}", requestPerson.AmtId, citation.AmtId, factAMTId);
+                                            citRef.AmtId = string.Format("{0}_{1}_{2}", person.AmtId, citation.AmtId, factAMTId);
                                         }
                                     }
                                 }
@@ -363,11 +362,11 @@ namespace FTM.Sync.Shared.API3
                         }
                     }
 
-                    foreach (Relationship relation in requestPerson.Relationships)
+                    foreach (Relationship relation in person.Relationships)
                     {
                         RelationshipComposite relationshipComposite = new RelationshipComposite();
                         relationshipComposite.ParseFtmRelationship(relation.ClientId);
-                        string pId = requestPerson.AmtId;
+                        string pId = person.AmtId;
                         // A relationship whose target cannot be parsed keeps its old AmtId, but
                         // its note is still dropped.
                         if (relationshipComposite.Target != null)
@@ -401,19 +400,19 @@ namespace FTM.Sync.Shared.API3
                         }
                         relation.RtfNote = null;
                     }
-                    if (requestPerson.Note != null)
-                        requestPerson.Note.AmtId = requestPerson.AmtId;
+                    if (person.Note != null)
+                        person.Note.AmtId = person.AmtId;
 
-                    if (requestPerson.Weblinks != null)
+                    if (person.Weblinks != null)
                     {
                         // This clears the weblinks on the in-memory project as well as in the
                         // request.
-                        requestPerson.Weblinks.Clear();
+                        person.Weblinks.Clear();
                     }
-                    if (requestPerson.ResearchNote != null)
+                    if (person.ResearchNote != null)
                     {
                         // Remove from request
-                        requestPerson.ResearchNote.SkipMapping = true;
+                        person.ResearchNote.SkipMapping = true;
                     }
                 }
             }
@@ -433,10 +432,10 @@ namespace FTM.Sync.Shared.API3
 
             foreach (var repo in project.Repositories)
             {
-                Gid id1012 = GidHelper.GenerateGID(repo.Id, "12", TreeID.ToString());
-                if (repoGid.ContainsKey(id1012.V))
+                Gid gid = GidHelper.GenerateGID(repo.Id, "12", TreeID.ToString());
+                if (repoGid.ContainsKey(gid.V))
                 {
-                    Gid returnedResourceForRepo = repoGid[id1012.V];
+                    Gid returnedResourceForRepo = repoGid[gid.V];
                     // A null returned Gid leaves the repository unmapped.
                     if (returnedResourceForRepo != null)
                     {
@@ -464,10 +463,10 @@ namespace FTM.Sync.Shared.API3
 
             foreach (var source in project.Sources)
             {
-                Gid id1011 = GidHelper.GenerateGID(source.Id, "11", TreeID.ToString());
-                if (sourceGid.ContainsKey(id1011.V))
+                Gid gid = GidHelper.GenerateGID(source.Id, "11", TreeID.ToString());
+                if (sourceGid.ContainsKey(gid.V))
                 {
-                    Gid returnedResourceForSource = sourceGid[id1011.V];
+                    Gid returnedResourceForSource = sourceGid[gid.V];
                     if (returnedResourceForSource != null)
                     {
                         source.AmtId = GidHelper.GetIdentifier(returnedResourceForSource);
@@ -479,11 +478,11 @@ namespace FTM.Sync.Shared.API3
             // from earlier calls. This step is skipped entirely when no source GIDs came back.
             if (project.People != null)
             {
-                foreach (var requestPerson in project.People)
+                foreach (var person in project.People)
                 {
-                    if (requestPerson.Citations != null)
+                    if (person.Citations != null)
                     {
-                        foreach (var citation in requestPerson.Citations)
+                        foreach (var citation in person.Citations)
                         {
                             if (!string.IsNullOrWhiteSpace(citation.SourceId) && sourceGidAMT.ContainsKey(citation.SourceId))
                             {
@@ -510,9 +509,9 @@ namespace FTM.Sync.Shared.API3
                 return;
             }
 
-            foreach (var requestPerson in project.People.Where(a => a.Citations != null))
+            foreach (var person in project.People.Where(a => a.Citations != null))
             {
-                foreach (var citation in requestPerson.Citations.Where(a => !string.IsNullOrWhiteSpace(a.Id)))
+                foreach (var citation in person.Citations.Where(a => !string.IsNullOrWhiteSpace(a.Id)))
                 {
                     if (citation.RtfNote != null)
                         citation.RtfNote.SkipMapping = true;
@@ -637,9 +636,9 @@ namespace FTM.Sync.Shared.API3
                 return;
             }
             // update citations references 
-            foreach (var requestPerson in project.People.Where(a => a.Citations != null))
+            foreach (var person in project.People.Where(a => a.Citations != null))
             {
-                foreach (var citation in requestPerson.Citations.Where(a => !string.IsNullOrWhiteSpace(a.Id)))
+                foreach (var citation in person.Citations.Where(a => !string.IsNullOrWhiteSpace(a.Id)))
                 {
                     if (citation.RtfNote != null)
                         citation.RtfNote.SkipMapping = true;
