@@ -128,8 +128,7 @@ namespace FTM.Sync.Shared.API3
                                     // Guid string as their AmtId get no media pointer.
                                     if (!string.IsNullOrEmpty(t.Item1?.AmtId))
                                     {
-                                        string test = t.Item1.AmtId;
-                                        if (!test.Equals(Guid.Empty.ToString()))
+                                        if (!t.Item1.AmtId.Equals(Guid.Empty.ToString()))
                                         {
                                             MediaPointer mediaPointer = new MediaPointer();
                                             mediaPointer.Id = t.Item1.AmtId;
@@ -197,7 +196,7 @@ namespace FTM.Sync.Shared.API3
             while (_currentIndex < people.Count && addAgContainerRequest.Container.Citations.Count < 5)
             {
                 Person person = people[_currentIndex];
-                var citationQueueToAdd = ArtifactsForCitations(person);
+                var artifactsForCitation = ArtifactsForCitations(person);
 
                 // valida CItacoes
                 if (person.Citations != null && person.Citations.Count > 0)
@@ -292,16 +291,15 @@ namespace FTM.Sync.Shared.API3
                                         }
                                     }
 
-                                    if (citationQueueToAdd.ContainsKey(citation.Id))
+                                    if (artifactsForCitation.ContainsKey(citation.Id))
                                     {
                                         tgCitation.Mp = new List<MediaPointer>();
 
-                                        foreach (Tuple<ArtifactReference, OperationType> t in citationQueueToAdd[citation.Id])
+                                        foreach (Tuple<ArtifactReference, OperationType> t in artifactsForCitation[citation.Id])
                                         {
                                             if (!string.IsNullOrEmpty(t.Item1?.AmtId))
                                             {
-                                                string test = t.Item1.AmtId;
-                                                if (!test.Equals(Guid.Empty.ToString()))
+                                                if (!t.Item1.AmtId.Equals(Guid.Empty.ToString()))
                                                 {
                                                     MediaPointer mediaPointer = new MediaPointer();
                                                     mediaPointer.Id = t.Item1.AmtId;
@@ -353,10 +351,10 @@ namespace FTM.Sync.Shared.API3
             {
                 foreach (var personEntry in syncedPersons)
                 {
-                    var aguid = GidHelper.GenerateGID(personEntry.Key, "1", TreeID.ToString()).V;
-                    if (_mapAttribsToClean.ContainsKey(aguid))
+                    var gidPersonName = GidHelper.GenerateGID(personEntry.Key, "1", TreeID.ToString()).V;
+                    if (_mapAttribsToClean.ContainsKey(gidPersonName))
                     {
-                        _mapAttribsToClean.Remove(aguid);
+                        _mapAttribsToClean.Remove(gidPersonName);
                     }
                 }
             }
@@ -477,8 +475,7 @@ namespace FTM.Sync.Shared.API3
                                 {
                                     if (!string.IsNullOrEmpty(t.Item2.AmtId))
                                     {
-                                        string test = t.Item2.AmtId;
-                                        if (!test.Equals(Guid.Empty.ToString()))
+                                        if (!t.Item2.AmtId.Equals(Guid.Empty.ToString()))
                                         {
                                             // References with operation None are left out of the
                                             // modify request. The create paths add a pointer for
