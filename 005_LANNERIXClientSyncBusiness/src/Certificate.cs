@@ -82,8 +82,6 @@ namespace LANNERIX.Client.Sync.Business
 
 			try
 			{
-				string sApplicationKey = Application.ApplicationKey;
-
 				ConfigurationResponse response;
 				SecurityToken st = base.CurrentToken;
 				using (LANNERIX.Client.Sync.Data.Service ws = new LANNERIX.Client.Sync.Data.Service())
@@ -180,9 +178,7 @@ namespace LANNERIX.Client.Sync.Business
 			// to the caller.
 			if (status == CertificateStatus.Success)
 			{
-				Certificate cert = new Certificate(sPracticeKey);
-
-				if (!cert.VerifySignedData(Resources.ServerCertificate, sr.UnsignedData, sr.SignedData))
+				if (!base.VerifySignedData(Resources.ServerCertificate, sr.UnsignedData, sr.SignedData))
 					throw new Exception("The client certificate could not be verified");
 
 				store.Open(OpenFlags.ReadWrite);

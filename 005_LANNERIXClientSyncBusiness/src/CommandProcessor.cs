@@ -104,8 +104,6 @@ namespace LANNERIX.Client.Sync.Business
 			{
 				try
 				{
-					string sApplicationKey = Application.ApplicationKey;
-
 					CommandListResponse response;
                     SecurityToken st = _Certificate.CurrentToken;
 					using (Service ws = new LANNERIX.Client.Sync.Data.Service())
@@ -151,7 +149,7 @@ namespace LANNERIX.Client.Sync.Business
 			try
 			{
 				bool fSucceeded = false;
-				string sResultText = string.Empty;;
+				string sResultText = string.Empty;
 
 				CommandBase cb = CommandBase.Deserialize(_Certificate.ClientPrivateKey.DecryptFromBase64(ci.CommandText));
 
@@ -462,7 +460,6 @@ namespace LANNERIX.Client.Sync.Business
 			try
 			{
 				string sDirectoryExecutable = AppDomain.CurrentDomain.BaseDirectory;
-				string sApplicationKey = Application.ApplicationKey;
 				string sBusinessVersionPrevious = Configuration.BusinessVersion;
 
 				// There must be an update directory

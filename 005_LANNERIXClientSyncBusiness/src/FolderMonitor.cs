@@ -125,13 +125,11 @@ namespace LANNERIX.Client.Sync.Business
                     if (String.IsNullOrEmpty(sFilenamePattern))
                         throw new Exception("FilenamePattern is not set.");
 
-                    NotifyFilters nf = NotifyFilters.FileName | NotifyFilters.LastWrite;
-
                     // The watcher only wakes the scan; each scan reads the whole folder, so files
                     // missed by events are still picked up on the next event.
                     _FileSystemWatcher = new FileSystemWatcher(sTargetFolder, sFilenamePattern);
                     _FileSystemWatcher.Created += FileSystemWatcher_Created;
-                    _FileSystemWatcher.NotifyFilter = nf;
+                    _FileSystemWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite;
                     _FileSystemWatcher.IncludeSubdirectories = false;
                     _FileSystemWatcher.EnableRaisingEvents = true;
                     _IsStarted = true;
@@ -191,8 +189,7 @@ namespace LANNERIX.Client.Sync.Business
         {
             // Work runs on its own thread so the watcher's event thread is not blocked; the
             // processing lock queues concurrent scans.
-            Thread doWork = new Thread(ProcessFiles);               // goes to the process files function below 
-            doWork.Start();
+            new Thread(ProcessFiles).Start();               // goes to the process files function below 
         }
 
         private void ProcessFiles() //send the monitored files
@@ -279,8 +276,7 @@ namespace LANNERIX.Client.Sync.Business
                         // final batch.
                         if (lFileInfo.Count >= iOutboundFileCountThreshold)
                         {
-                            bool bProcessFileResult = ProcessFileList(ref lFileInfo, lSendFilenames);
-                            if (!bProcessFileResult)
+                            if (!ProcessFileList(ref lFileInfo, lSendFilenames))
                             {
                                 // A failed batch ends the scan; files not yet sent stay in the
                                 // folder for the next run.
@@ -291,8 +287,7 @@ namespace LANNERIX.Client.Sync.Business
 
                     if (lFileInfo.Count > 0)
                     {
-                        bool bFinalProcessFileResult = ProcessFileList(ref lFileInfo, lSendFilenames);
-                        if (!bFinalProcessFileResult)
+                        if (!ProcessFileList(ref lFileInfo, lSendFilenames))
                         {
                             return;
                         }
@@ -324,9 +319,6 @@ namespace LANNERIX.Client.Sync.Business
         {
             try
             {
-                string sTaskCode = _TaskCode;
-                bool bSuccess = true;
-
         
 
                 string sFile;
@@ -354,7 +346,7 @@ namespace LANNERIX.Client.Sync.Business
                     // senders share it.
                     lock(token)
                     {
-                        mr = service.AddCommandResult(new TokenUse(token.TokenUse), sTaskCode, bSuccess, sFile);
+                        mr = service.AddCommandResult(new TokenUse(token.TokenUse), _TaskCode, true, sFile);
                         token.UpdateTokenUseIndex(mr);
                     }
 
@@ -362,11 +354,10 @@ namespace LANNERIX.Client.Sync.Business
                     {
                         // Files are archived only after a successful response whose signature
                         // checks out.
-                        if (!_Certificate.VerifySignedData(((SignedResponse)mr).UnsignedData, ((SignedResponse)mr).SignedData))
+                        if (!_Certificate.VerifySignedData(mr.UnsignedData, mr.SignedData))
                             throw new Exception("Verification failed");
 
-                        string sArchiveFolder = _CommandFolderMonitor.OutboundArchiveFolder;
-                        MoveFiles(sArchiveFolder, lFilenames);
+                        MoveFiles(_CommandFolderMonitor.OutboundArchiveFolder, lFilenames);
                     
                     }
                 }
@@ -391,14 +382,14 @@ namespace LANNERIX.Client.Sync.Business
             {
                 foreach (string sSourceFilename in lFilenames)
                 {
-                    int iNameSuffixInt = 0;
+                    int iNameSuffix = 0;
                     string sTargetFilename = Path.Combine(sTargetFolder, Path.GetFileName(sSourceFilename));
 
                     // Example: if report.txt is already archived, the copy becomes report_1.txt,
                     // then report_2.txt.
                     while (File.Exists(sTargetFilename))
                     {
-                        sTargetFilename = Path.Combine(sTargetFolder, String.Format("{0}_{1}{2}", Path.GetFileNameWithoutExtension(sSourceFilename), ++iNameSuffixInt, Path.GetExtension(sSourceFilename)));
+                        sTargetFilename = Path.Combine(sTargetFolder, String.Format("{0}_{1}{2}", Path.GetFileNameWithoutExtension(sSourceFilename), ++iNameSuffix, Path.GetExtension(sSourceFilename)));
                     }
 
                     File.Move(sSourceFilename, sTargetFilename);
@@ -420,8 +411,7 @@ namespace LANNERIX.Client.Sync.Business
 
         public void BeginPurgingFiles()
         {
-            Thread doWork = new Thread(PurgeFiles);
-            doWork.Start();
+            new Thread(PurgeFiles).Start();
         }
 
         private void PurgeFiles() // deletes archived files older than x days

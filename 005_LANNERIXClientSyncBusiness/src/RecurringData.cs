@@ -44,14 +44,14 @@ namespace LANNERIX.Client.Sync.Business
             {
                 // Example: start times 08:00 and 14:00 at 15:30 give today 14:00, which is due and
                 // runs at once.
-                var l = _TaskBase
+                var lStartTimes = _TaskBase
                     .Recurrence
                     .StartTimesList
                     .Where(o => o <= DateTime.Now.TimeOfDay)
                     .OrderByDescending(o => o)
                     .ToList();
-                if (l.Count > 0)
-                    return dt.Date.Add(l[0]);
+                if (lStartTimes.Count > 0)
+                    return dt.Date.Add(lStartTimes[0]);
             }
             // With no start times, the run is at midnight of the given date.
             if (_TaskBase.Recurrence.StartTimesList.Count == 0)
@@ -61,9 +61,7 @@ namespace LANNERIX.Client.Sync.Business
 
         protected override DateTime InitializeNextRunTime()
         {
-            DateTime initDate = _TaskBase.Recurrence.CalculateInitialDate();
-
-            return GetFirstStartTimeForDate(initDate);
+            return GetFirstStartTimeForDate(_TaskBase.Recurrence.CalculateInitialDate());
         }
 
         protected override DateTime CalculateNextRunTime(DateTime dtLastRunTime)
@@ -71,17 +69,17 @@ namespace LANNERIX.Client.Sync.Business
 
             // Example: last run at 08:00 with start times 08:00 and 14:00 gives 14:00 the same
             // day; after 14:00 it moves to the next recurrence date.
-            var l = _TaskBase
+            var lStartTimes = _TaskBase
                 .Recurrence
                 .StartTimesList
                 .Where(o => o > dtLastRunTime.TimeOfDay)
                 .OrderBy(o => o)
                 .ToList();
 
-            if (l.Count > 0)
+            if (lStartTimes.Count > 0)
             {
 
-                return dtLastRunTime.Date.Add(l[0]);
+                return dtLastRunTime.Date.Add(lStartTimes[0]);
             }
             else
                 return GetFirstStartTimeForDate(_TaskBase.Recurrence.CalculateNextDate(dtLastRunTime));
