@@ -349,9 +349,8 @@ namespace FTM.Sync.Shared.FS
                         if (fsId != null && dataTree.Persons.ContainsKey(fsId))
                         {
                             var responsePerson = dataTree.Persons[fsId]?.Item1;
-                            var i = responsePerson?.Names?.FirstOrDefault(name => name.Preferred);
-                            var s = i?.NameForm?.FullText;
-                            return s;
+                            var preferredName = responsePerson?.Names?.FirstOrDefault(name => name.Preferred);
+                            return preferredName?.NameForm?.FullText;
                         }
                         return fsId;
                     };
@@ -699,8 +698,8 @@ namespace FTM.Sync.Shared.FS
 
             if (!repositories.TryAdd(FsRepositoryId.ToString(), repository))
             {
-                repositories.TryGetValue(FsRepositoryId.ToString(), out Repository res2);
-                return res2;
+                repositories.TryGetValue(FsRepositoryId.ToString(), out Repository existing);
+                return existing;
             }
 
             return repository;
@@ -714,9 +713,9 @@ namespace FTM.Sync.Shared.FS
         private Source CreateDefaultMasterSource(ConcurrentDictionary<string, Source> sources, Repository repository, SourceDescription sourceDescription)
         {
             var title = GetMasterSourceTitleBySourceDescription(sourceDescription);
-            var sourceSc = HashUtil.GetHash(title, HashUtil.HashType.SHA_256, HashStandard.AMT);
+            var titleHash = HashUtil.GetHash(title, HashUtil.HashType.SHA_256, HashStandard.AMT);
 
-            if (sources.TryGetValue(sourceSc, out Source result))
+            if (sources.TryGetValue(titleHash, out Source result))
             {
                 return result;
             }
@@ -725,7 +724,7 @@ namespace FTM.Sync.Shared.FS
             {
                 Operation = OperationType.Insert,
                 Id = "fsDefaultSource",
-                AmtId = sourceSc,
+                AmtId = titleHash,
                 Title = title,
                 Author = GlobalStrings.FSDownloadSourceAuthor,
                 RepositoryId = repository?.Id
@@ -733,10 +732,10 @@ namespace FTM.Sync.Shared.FS
 
             // Losing the TryAdd race returns the winner's Source, so every citation points at the
             // same AmtId.
-            if (!sources.TryAdd(sourceSc, source))
+            if (!sources.TryAdd(titleHash, source))
             {
-                sources.TryGetValue(sourceSc, out Source res2);
-                return res2;
+                sources.TryGetValue(titleHash, out Source existing);
+                return existing;
             }
             return source;
         }
@@ -797,8 +796,7 @@ namespace FTM.Sync.Shared.FS
             if (fsSourceDescription.Identifiers != null && fsSourceDescription.Identifiers.Count > 0)
             {
                 // The first identifier wins over About when both are present.
-                var about = fsSourceDescription.Identifiers?.FirstOrDefault();
-                citation.Link = about?.Value; 
+                citation.Link = fsSourceDescription.Identifiers?.FirstOrDefault()?.Value;
             }
             else
             {
@@ -807,19 +805,17 @@ namespace FTM.Sync.Shared.FS
 
             if (fsSourceDescription.Citations != null && fsSourceDescription.Citations.Count > 0)
             {
-                var td2 = fsSourceDescription.Citations.FirstOrDefault();
-                citation.Text = td2?.Value;
+                citation.Text = fsSourceDescription.Citations.FirstOrDefault()?.Value;
             }
 
             if (fsSourceDescription.Notes != null && fsSourceDescription.Notes.Count > 0)
             {
-                var tn = fsSourceDescription.Notes.FirstOrDefault(x => !string.IsNullOrEmpty(x.Text));
-                var noteD = tn?.Text;
-                if (!string.IsNullOrEmpty(noteD))
+                var noteText = fsSourceDescription.Notes.FirstOrDefault(x => !string.IsNullOrEmpty(x.Text))?.Text;
+                if (!string.IsNullOrEmpty(noteText))
                 {
                     citation.RtfNote = new Data.Note()
                     {
-                        Value = noteD.StringToRtf(),
+                        Value = noteText.StringToRtf(),
                         AmtId = fsSourceDescription.Id,
                         OwnerType = NoteOwnerType.Source,
                         Operation = OperationType.Insert,
@@ -873,8 +869,8 @@ namespace FTM.Sync.Shared.FS
                 // Subject and Text are joined on separate lines unless they are equal (nulls count
                 // as empty), so a note whose subject repeats its text appears once. Notes are
                 // separated by a blank line.
-                var t = string.Join("\n\n", personFS.Notes.Select(n => (n.Subject ?? string.Empty) != (n.Text ?? string.Empty) ? n.Subject + "\n" + n.Text : (n.Text ?? "")));
-                note.Value = t.StringToRtf();
+                var noteText = string.Join("\n\n", personFS.Notes.Select(n => (n.Subject ?? string.Empty) != (n.Text ?? string.Empty) ? n.Subject + "\n" + n.Text : (n.Text ?? "")));
+                note.Value = noteText.StringToRtf();
                 note.OwnerType = NoteOwnerType.PersonalNote;
                 note.Operation = OperationType.Insert;
             }
@@ -891,21 +887,21 @@ namespace FTM.Sync.Shared.FS
 
                 foreach (var relation in sortedRelations)
                 {
-                    var fsRel = new Relationship();
-                    fsRel.RtfNote = GetRelationshipNote(relation);
+                    var relationship = new Relationship();
+                    relationship.RtfNote = GetRelationshipNote(relation);
 
-                    fsRel.Operation = OperationType.Insert;
-                    fsRel.Nature = GetRelationshipNature(relation.KnownType);
+                    relationship.Operation = OperationType.Insert;
+                    relationship.Nature = GetRelationshipNature(relation.KnownType);
 
                     // Role is Spouse only when this person is Person1, and the target is then
                     // Person2. Otherwise the role is Others and the target is Person1. Both sides
                     // of a couple therefore get different roles and AmtIds.
-                    fsRel.Role = relation.Person1.ResourceId == personFS.Id ? Role.Spouse : Role.Others;
-                    fsRel.Source = personFS.Id;
-                    fsRel.Target = fsRel.Role == Role.Spouse ? relation.Person2.ResourceId : relation.Person1.ResourceId;
-                    fsRel.AmtId = string.Format("{0}_{1}_{2}", fsRel.Source, fsRel.Target, GetAmtRole(fsRel.Role));
-                    fsRel.Preferred = (relation == sortedRelations.First());
-                    AddRelationship(person, fsRel);
+                    relationship.Role = relation.Person1.ResourceId == personFS.Id ? Role.Spouse : Role.Others;
+                    relationship.Source = personFS.Id;
+                    relationship.Target = relationship.Role == Role.Spouse ? relation.Person2.ResourceId : relation.Person1.ResourceId;
+                    relationship.AmtId = string.Format("{0}_{1}_{2}", relationship.Source, relationship.Target, GetAmtRole(relationship.Role));
+                    relationship.Preferred = (relation == sortedRelations.First());
+                    AddRelationship(person, relationship);
                     if (relation.Facts != null)
                     {
                         foreach (var fact in relation.Facts)
@@ -913,7 +909,7 @@ namespace FTM.Sync.Shared.FS
                             // Couple facts are stored on this person with the partner's id as
                             // Spouse, and the partner's id is appended to the fact AmtId, so each
                             // side's copy stays unique.
-                            AddFSFact(person, fact, fsRel.Target);
+                            AddFSFact(person, fact, relationship.Target);
                         }
                     }
                 }
@@ -972,10 +968,10 @@ namespace FTM.Sync.Shared.FS
                         parentChildRelation.Role = Role.Child;
                         parentChildRelation.Source = personFS.Id;
                         parentChildRelation.Target = childRelation.Child?.ResourceId;
-                        var fact2 = childRelation.Parent2?.ResourceId == personFS.Id ? childRelation.Parent2Facts?.FirstOrDefault() : childRelation.Parent1Facts?.FirstOrDefault();
-                        if (fact2 != null)
+                        var parentFact = childRelation.Parent2?.ResourceId == personFS.Id ? childRelation.Parent2Facts?.FirstOrDefault() : childRelation.Parent1Facts?.FirstOrDefault();
+                        if (parentFact != null)
                         {
-                            parentChildRelation.Nature = GetNature(fact2.KnownType);
+                            parentChildRelation.Nature = GetNature(parentFact.KnownType);
                         }
                         parentChildRelation.AmtId = string.Format("{0}_{1}_{2}", parentChildRelation.Source, parentChildRelation.Target, GetAmtRole(parentChildRelation.Role));
                         parentChildRelation.Preferred = (childRelation == sortedChildRel.First());
@@ -990,8 +986,8 @@ namespace FTM.Sync.Shared.FS
             var note = new Data.Note();
             if (rel?.Notes?.Count > 0)
             {
-                var t = string.Join("\n\n", rel.Notes.Select(n => n.Subject + "\n" + n.Text));
-                note.Value = t.StringToRtf();
+                var noteText = string.Join("\n\n", rel.Notes.Select(n => n.Subject + "\n" + n.Text));
+                note.Value = noteText.StringToRtf();
                 note.OwnerType = NoteOwnerType.Relationship;
                 note.Operation = OperationType.Insert;
             }
@@ -1036,20 +1032,19 @@ namespace FTM.Sync.Shared.FS
         /// </summary>
         private string GetDateFromFSDate(DateInfo date, string language = null)
         {
-            var result = date;
-            if (result == null)
+            if (date == null)
                 return null;
-            if (result.NormalizedExtensions == null)
-                return result.Original;
+            if (date.NormalizedExtensions == null)
+                return date.Original;
 
-            var f = result.NormalizedExtensions.FirstOrDefault(a => a.Lang == language);
-            if (!string.IsNullOrEmpty(f?.Value))
+            var normalized = date.NormalizedExtensions.FirstOrDefault(a => a.Lang == language);
+            if (!string.IsNullOrEmpty(normalized?.Value))
             {
-                return f.Value;
+                return normalized.Value;
             }
             else
             {
-                return result.Original;
+                return date.Original;
             }
         }
 
@@ -1059,27 +1054,27 @@ namespace FTM.Sync.Shared.FS
         /// </summary>
         private void AddFSFact(FTM.Sync.Data.Person person, Gx.Conclusion.Fact factEvent, string target)
         {
-            var fsFact = new Fact();
-            fsFact.DateValue = GetDateFromFSDate(factEvent.Date);
-            fsFact.AmtId = factEvent.Id + "+" + person.FamilySearchStored;
+            var fact = new Fact();
+            fact.DateValue = GetDateFromFSDate(factEvent.Date);
+            fact.AmtId = factEvent.Id + "+" + person.FamilySearchStored;
             if (!string.IsNullOrEmpty(target))
             {
-                fsFact.AmtId = factEvent.Id + "+" + person.FamilySearchStored + "+" + target;
+                fact.AmtId = factEvent.Id + "+" + person.FamilySearchStored + "+" + target;
             }
-            fsFact.Operation = OperationType.Insert;
-            fsFact.Token = GetEventFactToken(factEvent.KnownType);
-            fsFact.Preferred = factEvent.Primary;
+            fact.Operation = OperationType.Insert;
+            fact.Token = GetEventFactToken(factEvent.KnownType);
+            fact.Preferred = factEvent.Primary;
             // Unmapped types keep the raw GEDCOM X Type string, so GetFactTypeIDFromFSFactType can
             // still classify them later.
-            fsFact.Type = _stringPool.GetObject(fsFact.Token != FactTokenName.AutoChangingFactInYou ? fsFact.Token.ToString() : factEvent.Type);
-            fsFact.Value = factEvent.Value;
+            fact.Type = _stringPool.GetObject(fact.Token != FactTokenName.AutoChangingFactInYou ? fact.Token.ToString() : factEvent.Type);
+            fact.Value = factEvent.Value;
             // Place is always non-null, even when the source fact has no place, so the Died check
             // below tests its Value.
-            fsFact.Place = new Data.Place() { Value = factEvent.Place?.Original };
-            fsFact.Spouse = target;
-            if (fsFact.Token == FactTokenName.Died && string.IsNullOrEmpty(fsFact.Value))
+            fact.Place = new Data.Place() { Value = factEvent.Place?.Original };
+            fact.Spouse = target;
+            if (fact.Token == FactTokenName.Died && string.IsNullOrEmpty(fact.Value))
             {
-                if (string.IsNullOrEmpty(fsFact.Place?.Value) && string.IsNullOrEmpty(fsFact.DateValue))
+                if (string.IsNullOrEmpty(fact.Place?.Value) && string.IsNullOrEmpty(fact.DateValue))
                 {
                     return;
                 }
@@ -1087,8 +1082,8 @@ namespace FTM.Sync.Shared.FS
 
             // Concurrent map shared by all workers. Each Fact object is a new key, so entries
             // never collide.
-            _factToFSFactMap[fsFact] = factEvent;  // track FT fact to FS fact
-            AddFact(person, fsFact);
+            _factToFSFactMap[fact] = factEvent;  // track FT fact to FS fact
+            AddFact(person, fact);
         }
 
         private void AddRelationship(FTM.Sync.Data.Person person, Relationship relationship)
@@ -1116,11 +1111,11 @@ namespace FTM.Sync.Shared.FS
         {
             if (personFS?.Gender != null)
             {
-                var fsGendeFact = personFS.Gender;
+                var fsGender = personFS.Gender;
                 person.Sex = CreateFTMPersonSex(personFS.Gender);
-                var fsgendeFact = new Fact
+                var genderFact = new Fact
                 {
-                    AmtId = fsGendeFact.Id + "+" + personFS.Id,
+                    AmtId = fsGender.Id + "+" + personFS.Id,
                     Operation = OperationType.Insert,
                     Token = FactTokenName.Gender,
                     Type = _stringPool.GetObject(FactTokenName.Gender.ToString()),
@@ -1128,8 +1123,8 @@ namespace FTM.Sync.Shared.FS
                 };
                 // Value is a one-letter code: M, F, or U for every other sex.
                 var gender = person.Sex == Sex.Male ? "M" : person.Sex == Sex.Female ? "F" : "U";
-                fsgendeFact.Value = _stringPool.GetObject(gender);
-                AddFact(person, fsgendeFact);
+                genderFact.Value = _stringPool.GetObject(gender);
+                AddFact(person, genderFact);
             }
         }
 
@@ -1141,36 +1136,36 @@ namespace FTM.Sync.Shared.FS
                 {
                     // Only the first name form of each name is converted, and names with no forms
                     // are skipped.
-                    var fsName1 = fsName?.NameForms?.FirstOrDefault();
-                    if (fsName1 != null)
+                    var nameForm = fsName?.NameForms?.FirstOrDefault();
+                    if (nameForm != null)
                     {
-                        var fsNameFact = new Fact();
-                        fsNameFact.AmtId = fsName.Id + "+" + responsePerson.Id;
-                        fsNameFact.Operation = OperationType.Insert;
+                        var fact = new Fact();
+                        fact.AmtId = fsName.Id + "+" + responsePerson.Id;
+                        fact.Operation = OperationType.Insert;
                         
-                        fsNameFact.Token = GetNameFactToken(fsName.KnownType);
-                        fsNameFact.Preferred = fsName.Preferred;
-                        fsNameFact.Type = _stringPool.GetObject(fsNameFact.Token.ToString());
-                        if (fsNameFact.Token == FactTokenName.Prefered)
+                        fact.Token = GetNameFactToken(fsName.KnownType);
+                        fact.Preferred = fsName.Preferred;
+                        fact.Type = _stringPool.GetObject(fact.Token.ToString());
+                        if (fact.Token == FactTokenName.Prefered)
                         {
                             // Preferred-token names store only the full text. The parts are read
                             // only for BirthName-token names.
-                            fsNameFact.Value = _stringPool.GetObject(fsName1.FullText);
+                            fact.Value = _stringPool.GetObject(nameForm.FullText);
                         }
-                        else if(fsName1.Parts != null)
+                        else if(nameForm.Parts != null)
                         {
-                            foreach (var fsPart in fsName1.Parts)
+                            foreach (var fsPart in nameForm.Parts)
                             {
                                 switch (fsPart.KnownType)
                                 {
                                     case NamePartType.Given:
-                                        fsNameFact.Given = (fsPart.Value);
+                                        fact.Given = (fsPart.Value);
                                         break;
                                     case NamePartType.Surname:
-                                        fsNameFact.Family = (fsPart.Value);
+                                        fact.Family = (fsPart.Value);
                                         break;
                                     case NamePartType.Suffix:
-                                        fsNameFact.Suffix = (fsPart.Value);
+                                        fact.Suffix = (fsPart.Value);
                                         break;
                                     case NamePartType.Prefix:
                                         // A name prefix becomes a separate Title fact, added
@@ -1181,7 +1176,7 @@ namespace FTM.Sync.Shared.FS
                             }
                         }
 
-                        AddFact(person, fsNameFact);
+                        AddFact(person, fact);
                     }
                 }
             }
@@ -1193,17 +1188,17 @@ namespace FTM.Sync.Shared.FS
             {
                 person.Facts = new List<Fact>();
             }
-            var fsFact = new Fact();
+            var fact = new Fact();
             // The "+Title" suffix keeps this AmtId distinct from the name fact built from the same
             // name id.
-            fsFact.AmtId = nameFact.Id + "+" + person.FamilySearchStored + "+Title";
-            fsFact.Operation = OperationType.Insert;
-            fsFact.Token = FactTokenName.Title;
-            fsFact.Preferred = nameFact.Preferred;
-            fsFact.Type = _stringPool.GetObject(fsFact.Token.ToString());
-            fsFact.Value = factValue;
+            fact.AmtId = nameFact.Id + "+" + person.FamilySearchStored + "+Title";
+            fact.Operation = OperationType.Insert;
+            fact.Token = FactTokenName.Title;
+            fact.Preferred = nameFact.Preferred;
+            fact.Type = _stringPool.GetObject(fact.Token.ToString());
+            fact.Value = factValue;
 
-            person.Facts.Add(fsFact);
+            person.Facts.Add(fact);
         }
 
         private void AddFact(FTM.Sync.Data.Person person, Fact fact)

@@ -942,8 +942,8 @@ namespace FTM.Sync.Shared.FS
                      relationship.Target = rel.Parent1.ResourceId;
                      if (rel.Parent1Facts?.FirstOrDefault() != null)
                      {
-                        var parent1Facts = rel.Parent1Facts.FirstOrDefault();
-                        relationship.Nature = GetNature(parent1Facts.KnownType);
+                        var parent1Fact = rel.Parent1Facts.FirstOrDefault();
+                        relationship.Nature = GetNature(parent1Fact.KnownType);
                      }
                      relationship.AmtId = $"{relationship.Source}_{relationship.Target}_{GetAmtRole(relationship.Role)}";
                      relationship.Preferred = rel == childRelationList.First();
@@ -1036,10 +1036,10 @@ namespace FTM.Sync.Shared.FS
             return date.Original;
          }
 
-         var en = date.NormalizedExtensions.FirstOrDefault(a => a.Lang == language);
-         if (!string.IsNullOrEmpty(en?.Value))
+         var normalized = date.NormalizedExtensions.FirstOrDefault(a => a.Lang == language);
+         if (!string.IsNullOrEmpty(normalized?.Value))
          {
-            return en.Value;
+            return normalized.Value;
          }
 
          return date.Original;
@@ -1103,7 +1103,7 @@ namespace FTM.Sync.Shared.FS
             // CreateFTMPersonRelationship.
             foreach (var childRelation in childRelations.Where(a => a.Child.ResourceId == responsePerson.Id))
             {
-               var paretnId = childRelation.Id;
+               var childRelationId = childRelation.Id;
                if (childRelation.Parent1Facts?.Count > 0)
                {
                   var parentName = _getPersonNameByFsId?.Invoke(childRelation.Parent1?.ResourceId);
@@ -1116,7 +1116,7 @@ namespace FTM.Sync.Shared.FS
                      {
                         if (fact.KnownType.ToString() == kvp.Key)
                         {
-                           AddChildRelationFacts(responsePerson, person, fact, parentName, parentId, paretnId);
+                           AddChildRelationFacts(responsePerson, person, fact, parentName, parentId, childRelationId);
                         }
                      }
                   }
@@ -1132,7 +1132,7 @@ namespace FTM.Sync.Shared.FS
                      {
                         if (fact.KnownType.ToString() == kvp.Key)
                         {
-                           AddChildRelationFacts(responsePerson, person, fact, parentName, parentId, paretnId);
+                           AddChildRelationFacts(responsePerson, person, fact, parentName, parentId, childRelationId);
                         }
                      }
                   }
