@@ -137,8 +137,7 @@ namespace FTM.Sync.Shared.API3
                 _project = provideData.Project;
                 // The cast assumes an API3ProvideData carrying an AddTreesResponse; any other
                 // provider gives null, and the next line then throws NullReferenceException.
-                var rawdata = (provideData as API3ProvideData).TreeRespons;
-                var dataresp = rawdata as AddTreesResponse;
+                var dataresp = (provideData as API3ProvideData).TreeRespons as AddTreesResponse;
                 // An empty map means the server did not confirm the tree, so nothing can be
                 // addressed.
                 if (dataresp.GidMap == null || dataresp.GidMap.Count == 0)
@@ -372,8 +371,6 @@ namespace FTM.Sync.Shared.API3
             API3UpdateContainerRequest request = new API3UpdateContainerRequest();
             request.Container = new Container();
             request.Container.Persons = new List<Person>();
-            // This value is computed but never used in the loop below.
-            var invidualsTreeID = GidHelper.GenerateTreeGID(TreeID);
 
             for (int i = _currentIndex; i < itemsExceed; i++)
             {
@@ -990,10 +987,9 @@ namespace FTM.Sync.Shared.API3
                         {
                             if (artifact.Item1 != null && !string.IsNullOrEmpty(artifact.Item1.AmtId))
                             {
-                                string nameID = artifact.Item1.AmtId;
                                 // Artifacts whose server id is the empty Guid are treated as not
                                 // uploaded and skipped.
-                                if (!nameID.Equals(Guid.Empty.ToString()))
+                                if (!artifact.Item1.AmtId.Equals(Guid.Empty.ToString()))
                                 {
                                     totalItemsAdded++;
 
@@ -2067,11 +2063,11 @@ namespace FTM.Sync.Shared.API3
                         string person1 = person.AmtId;
                         if(relationshipComposite.Target != null)
                         {
-                            var delta = GetMappedAGid(relationshipComposite.Target);
+                            var relatedGid = GetMappedAGid(relationshipComposite.Target);
                             string person2 = null;
-                            if (delta != null)
+                            if (relatedGid != null)
                             {
-                                person2 = GidHelper.GetIdentifier(delta);
+                                person2 = GidHelper.GetIdentifier(relatedGid);
                             }
                             else
                             {
@@ -2163,18 +2159,18 @@ namespace FTM.Sync.Shared.API3
                 return;
             }
 
-            foreach (var repo in project.Sources)
+            foreach (var source in project.Sources)
             {
                 // this is weired, we have here already mapped gids
-                var gid = GidHelper.GenerateGID(repo.Id, "11", TreeID.ToString());
+                var gid = GidHelper.GenerateGID(source.Id, "11", TreeID.ToString());
                 if (sourceGid.ContainsKey(gid.V))
                 {
                     var g = sourceGid[gid.V];
                     if (g != null)
                     {
-                        repo.AmtId = GidHelper.GetIdentifier(g);
+                        source.AmtId = GidHelper.GetIdentifier(g);
                         // Add throws if this source id is already in the map from an earlier call.
-                        sourceGidAMT.Add(repo.Id, repo.AmtId);
+                        sourceGidAMT.Add(source.Id, source.AmtId);
                     }
                 }
             }
@@ -2240,13 +2236,13 @@ namespace FTM.Sync.Shared.API3
                             // the key is an amtID
                             if (citation.References != null)
                             {
-                                foreach (var citationer in citation.References)
+                                foreach (var citationRef in citation.References)
                                 {
-                                    if (!string.IsNullOrEmpty(citationer.FactId) && citationer.Operation != OperationType.Delete)
+                                    if (!string.IsNullOrEmpty(citationRef.FactId) && citationRef.Operation != OperationType.Delete)
                                     {
-                                        if (!factsToCitations.ContainsKey(citationer.FactId))
+                                        if (!factsToCitations.ContainsKey(citationRef.FactId))
                                         {
-                                            factsToCitations.Add(citationer.FactId, new List<Tuple<string, string, int>>());
+                                            factsToCitations.Add(citationRef.FactId, new List<Tuple<string, string, int>>());
                                         }
                                         string gidOrDBID = string.Empty;
                                         // 0 -> init, can not happened at this point
@@ -2271,7 +2267,7 @@ namespace FTM.Sync.Shared.API3
                                                 typeCitation = 2;
                                             }
                                         }
-                                        factsToCitations[citationer.FactId].Add(new Tuple<string, string, int>(citation.AmtId, gidOrDBID, typeCitation));
+                                        factsToCitations[citationRef.FactId].Add(new Tuple<string, string, int>(citation.AmtId, gidOrDBID, typeCitation));
                                     }
                                 }
                             }
@@ -2279,16 +2275,16 @@ namespace FTM.Sync.Shared.API3
                     }
                     else if (citation.References != null && !string.IsNullOrEmpty(citation.AmtId))
                     {
-                        foreach (var citationer in citation.References)
+                        foreach (var citationRef in citation.References)
                         {
                             // Deleted links go to the delete handling below; the others with a
                             // fact id are indexed.
-                            if (!string.IsNullOrEmpty(citationer.FactId) && citationer.Operation != OperationType.Delete)
+                            if (!string.IsNullOrEmpty(citationRef.FactId) && citationRef.Operation != OperationType.Delete)
                             {
                                 // the key is an amtID
-                                if (!factsToCitations.ContainsKey(citationer.FactId))
+                                if (!factsToCitations.ContainsKey(citationRef.FactId))
                                 {
-                                    factsToCitations.Add(citationer.FactId, new List<Tuple<string, string, int>>());
+                                    factsToCitations.Add(citationRef.FactId, new List<Tuple<string, string, int>>());
                                 }
                                 string gidOrDBID = string.Empty;
                                 // 0 -> init, can not happened at this point
@@ -2308,15 +2304,15 @@ namespace FTM.Sync.Shared.API3
                                         typeCitation = 2;
                                     }
                                 }
-                                factsToCitations[citationer.FactId].Add(new Tuple<string, string, int>(citation.AmtId, gidOrDBID, typeCitation));
+                                factsToCitations[citationRef.FactId].Add(new Tuple<string, string, int>(citation.AmtId, gidOrDBID, typeCitation));
                             }
-                            else if (citationer.Operation == OperationType.Delete && !string.IsNullOrEmpty(citationer.AmtId))
+                            else if (citationRef.Operation == OperationType.Delete && !string.IsNullOrEmpty(citationRef.AmtId))
                             {
                                 // the delete idea...
                                 var cOut = new CitationReferenceComposite();
                                 // A deleted link's fact id is read from its composite server id,
                                 // so factsToCitationsDeleted is keyed by fact server id.
-                                cOut.ParseReference(citationer.AmtId);
+                                cOut.ParseReference(citationRef.AmtId);
                                 if (!string.IsNullOrEmpty(cOut.FactId))
                                 {
                                     if (!factsToCitationsDeleted.ContainsKey(cOut.FactId))
