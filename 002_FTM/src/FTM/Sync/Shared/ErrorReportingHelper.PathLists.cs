@@ -47,14 +47,13 @@ namespace FTM.Sync.Shared
         {
             List<string> files = new List<string>();
 
-            // Despite the variable name, this is the roaming application data folder, not the
-            // local temp folder.
-            var appDataLocalTemp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            // This is the roaming application data folder, not the local temp folder.
+            var appDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 "FamilyTreeMaker");
             FileInfo latestSyncLog = null;
             // Keeps only the newest .sync file by creation time; on a tie the first one enumerated
             // wins.
-            foreach (var filepath in Directory.EnumerateFiles(appDataLocalTemp, "*.sync"))
+            foreach (var filepath in Directory.EnumerateFiles(appDataFolder, "*.sync"))
             {
                 FileInfo fi = new FileInfo(filepath);
                 if (latestSyncLog == null)

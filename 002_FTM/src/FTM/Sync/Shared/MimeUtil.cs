@@ -188,17 +188,17 @@ namespace FTM.Sync.Shared
             if (!String.IsNullOrEmpty(_imageFilesSupport))
                 return _imageFilesSupport;
 
-            var fileos = new StringBuilder();
+            var patterns = new StringBuilder();
 
             foreach (var ext in imageExtensions)
             {
-                fileos.AppendFormat("*.{0};", ext);
+                patterns.AppendFormat("*.{0};", ext);
             }
 
             var sb = new StringBuilder();
             sb.Append(GlobalStrings.ImageFiles);
             sb.Append("|");
-            sb.Append(fileos);
+            sb.Append(patterns);
 
             _imageFilesSupport =  sb.ToString();
             return _imageFilesSupport;
@@ -212,17 +212,17 @@ namespace FTM.Sync.Shared
             if (!String.IsNullOrEmpty(_commonFilesSupport))
                 return _commonFilesSupport;
 
-            var fileos = new StringBuilder();
+            var patterns = new StringBuilder();
 
             foreach (var ext in mimeTypeLookup.Keys.ToList())
             {
-                fileos.AppendFormat("*.{0};", ext); 
+                patterns.AppendFormat("*.{0};", ext); 
             }
 
             var sb = new StringBuilder();
             sb.Append(GlobalStrings.CommonFiles);
             sb.Append("|");
-            sb.Append(fileos);
+            sb.Append(patterns);
 
             this._commonFilesSupport = sb.ToString();
             return this._commonFilesSupport;

@@ -243,13 +243,13 @@ namespace FTM.Sync.Shared
         private string GetZipLocation(long treeId, Guid ftmId)
         {
             var namePrefix = GetNamePrefix(treeId, ftmId);
-            string str0 = string.Format(LogFileNameFormat, namePrefix, _lastSyncStart.ToString("MM-dd-yyyy HHmmss"));
-            return Path.Combine(FileUtils.SharedTempDirectory, str0);
+            string fileName = string.Format(LogFileNameFormat, namePrefix, _lastSyncStart.ToString("MM-dd-yyyy HHmmss"));
+            return Path.Combine(FileUtils.SharedTempDirectory, fileName);
         }
         private string GetZipLocation(string prefix)
         {
-            string str0 = string.Format(LogFileNameFormat, prefix, _lastSyncStart.ToString("MM-dd-yyyy HHmmss"));
-            return Path.Combine(FileUtils.SharedTempDirectory, str0);
+            string fileName = string.Format(LogFileNameFormat, prefix, _lastSyncStart.ToString("MM-dd-yyyy HHmmss"));
+            return Path.Combine(FileUtils.SharedTempDirectory, fileName);
         }
 
         private string GetFileLocation(long treeId, Guid ftmId, string nameRoot)

@@ -237,10 +237,10 @@ namespace FTM.Sync.Shared
                             // The new name is built from the FtmId, so the name prefix changes
                             // from the tree id to the guid. If the move fails, both the name and
                             // _zipLocation stay as they were.
-                            string zipOldName = GetZipLocation(_lastTreeId, projectState.FtmId);
-                            File.Move(_zipLocation, zipOldName);
+                            string zipNewName = GetZipLocation(_lastTreeId, projectState.FtmId);
+                            File.Move(_zipLocation, zipNewName);
                             _lastFtmId = projectState.FtmId;
-                            _zipLocation = zipOldName;
+                            _zipLocation = zipNewName;
                         }
                         catch (Exception ex)
                         {
