@@ -128,7 +128,7 @@ namespace FTM.Sync.Shared
 
                             // Only version 23.0 is read past the tree header; any other version
                             // returns a project with just the tree attributes.
-                            if (project.Version != "23.0")
+                            if (project.Version != TreeXmlVersion.V23_0)
                             {
                                 return project;
                             }

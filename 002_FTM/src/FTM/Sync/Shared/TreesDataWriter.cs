@@ -83,7 +83,7 @@ namespace FTM.Sync.Shared
             {
                 xmlWriter.WriteStartElement("tree");
                 WriteAttribute("id", project.Id);
-                WriteAttribute("version", "23.0");
+                WriteAttribute("version", TreeXmlVersion.CurrentVersion);
                 if (IncludeAmtIdentities)
                 {
                     WriteAttribute("amtid", project.AmtId);
