@@ -528,7 +528,7 @@ namespace FTM.Sync.Shared.API3
                         newItem.Desc = GetValueUsingLimitation(fact.Value, 255) ?? "";
                         newItem.P = GetValueUsingLimitation(fact?.Place?.Value, 255) ?? "";
 
-                        newItem.D = GetValueUsingLimitation(ConvertDateToACOM(fact.DateValue),
+                        newItem.D = GetValueUsingLimitation(ConvertDateToVELDANIA(fact.DateValue),
                             127) ?? "";
 
                         //We always 'update' union.
