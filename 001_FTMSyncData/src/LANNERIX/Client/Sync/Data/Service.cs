@@ -59,8 +59,7 @@ namespace LANNERIX.Client.Sync.Data
 			{
 				element = new SettingElement(key, SettingsSerializeAs.String);
 				element.Value = new SettingValueElement();
-				var doc = new XmlDocument();
-				element.Value.ValueXml = doc.CreateElement("value");
+				element.Value.ValueXml = new XmlDocument().CreateElement("value");
 			}
 			element.Value.ValueXml.InnerText = value;
 			setting.Settings.Add(element);
