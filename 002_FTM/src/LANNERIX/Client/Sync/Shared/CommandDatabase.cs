@@ -124,7 +124,7 @@ namespace LANNERIX.Client.Sync.Shared
 			parameter.Direction = ParameterDirection.Input;
 			parameter.ParameterName = "ID";
 			// A null ID becomes DBNull so the query receives SQL NULL rather than a missing value.
-			parameter.Value = ((ID == null) ? (object)DBNull.Value : (object)ID);
+			parameter.Value = ((ID == null) ? (object)DBNull.Value : ID);
 			cmd.Parameters.Add(parameter);
 		}
 
@@ -168,7 +168,7 @@ namespace LANNERIX.Client.Sync.Shared
 			parameter.DbType = DbType.AnsiString;
 			parameter.Direction = ParameterDirection.Input;
 			parameter.ParameterName = "ID";
-			parameter.Value = ((ID == null) ? (object)DBNull.Value : (object)ID);
+			parameter.Value = ((ID == null) ? (object)DBNull.Value : ID);
 			cmd.Parameters.Add(parameter);
 		}
 
@@ -338,15 +338,11 @@ namespace LANNERIX.Client.Sync.Shared
 		public string OutboundFilenamePattern { get; set; }
 		[XmlAttribute]
 		public string OutboundArchiveFolder { get; set; }
-		/// <summary>
-		/// This attribute applies to OutboundFileCountThreshold below, despite the region marker
-		/// between them.
-		/// </summary>
-		[XmlAttribute]
 		#endregion Properties - Public - Folder Monitor
 
 		#region Properties - Public - Folder Monitor - Archiving
 
+		[XmlAttribute]
 		public int OutboundFileCountThreshold { get; set; }
 		[XmlAttribute]
 		public int OutboundPurgeAge { get; set; }

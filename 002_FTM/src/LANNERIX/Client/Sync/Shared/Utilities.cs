@@ -79,8 +79,7 @@ namespace LANNERIX.Client.Sync.Shared
         {
             using (MemoryStream ms = new MemoryStream(rgbSerializedInfo))
             {
-                var xr = XmlReader.Create(ms);
-                return csd.Invoke().Deserialize(xr);
+                return csd.Invoke().Deserialize(XmlReader.Create(ms));
             }
         }
     }
