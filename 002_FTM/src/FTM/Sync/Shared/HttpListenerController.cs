@@ -122,8 +122,7 @@ namespace FTM.Sync.Shared
                 canBeCanceled = false;
                 try
                 {
-                    var resultObj = proccessRequestFunc(context);
-                    tcs.TrySetResult(resultObj);
+                    tcs.TrySetResult(proccessRequestFunc(context));
                 }
                 catch (Exception e)
                 {
@@ -177,8 +176,7 @@ namespace FTM.Sync.Shared
                 }
             }
 
-            var resultObj = await proccessRequestFunc(context);
-            return resultObj;
+            return await proccessRequestFunc(context);
         }
 
         private bool _disposedValue;

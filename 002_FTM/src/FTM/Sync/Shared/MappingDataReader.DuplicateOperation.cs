@@ -664,8 +664,7 @@ namespace FTM.Sync.Shared
 		/// </summary>
 		protected bool ReadNextBool()
 		{
-			var value = ReadNextInt();
-			return (value == 1);
+			return (ReadNextInt() == 1);
 		}
 
 		/// <summary>
@@ -693,9 +692,7 @@ namespace FTM.Sync.Shared
 			{
 				do
 				{
-					var name = xmlReader.Name;
-
-					switch (name)
+					switch (xmlReader.Name)
 					{
 						case "amtid":
 							attributes.AmtId = ReadValue();

@@ -176,8 +176,7 @@ namespace FTM.Sync.Shared
             if (!this.mimeTypeLookup.ContainsKey(ext))
                 return fileExtension;
 
-            var mime = mimeTypeLookup[ext];
-            var parts = mime.Split('/');
+            var parts = mimeTypeLookup[ext].Split('/');
 
             // For example ".png" maps to "image/png" and yields "png".
             if (parts.Length == 2)

@@ -190,8 +190,7 @@ namespace FTM.Sync.Shared
 				{
 					if (xmlReader.NodeType == XmlNodeType.Element)
 					{
-						String name = xmlReader.Name;
-						switch (name)
+						switch (xmlReader.Name)
 						{
 							case "fsid":
 								person.FamilySearch = ReadFamilySearch();
@@ -722,8 +721,7 @@ namespace FTM.Sync.Shared
 				{
 					if (xmlReader.NodeType == XmlNodeType.Element)
 					{
-						String name = xmlReader.Name;
-						switch (name)
+						switch (xmlReader.Name)
 						{
 							case "name":
 								// The serializer has already decoded the encoded url once...
@@ -793,8 +791,7 @@ namespace FTM.Sync.Shared
 				{
 					if (xmlReader.NodeType == XmlNodeType.Element)
 					{
-						String name = xmlReader.Name;
-						switch (name)
+						switch (xmlReader.Name)
 						{
 							case "token":
 								// Token is set to Unknown first, so an empty token value leaves
