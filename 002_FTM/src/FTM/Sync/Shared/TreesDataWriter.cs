@@ -69,7 +69,7 @@ namespace FTM.Sync.Shared
             }
 
             XmlWriterSettings settings = new XmlWriterSettings();
-            settings.Encoding = UTF8Encoding.Unicode;
+            settings.Encoding = Encoding.Unicode;
             // With character checking off, the writer does not reject invalid characters. The
             // encode helpers replace control characters instead.
             settings.CheckCharacters = false;
