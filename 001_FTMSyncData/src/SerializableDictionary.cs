@@ -114,8 +114,7 @@ namespace FTM.Sync.Data
                 writer.WriteEndElement();
 
                 writer.WriteStartElement("value");
-                TValue value = this[key];
-                valueSerializer.Serialize(writer, value, ns);
+                valueSerializer.Serialize(writer, this[key], ns);
                 writer.WriteEndElement();
 
                 writer.WriteEndElement();
